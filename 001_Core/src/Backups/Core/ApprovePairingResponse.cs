@@ -1,0 +1,3 @@
+namespace com.dalderix.Core;
+
+public sealed record ApprovePairingResponse(string DeviceName, string Platform);

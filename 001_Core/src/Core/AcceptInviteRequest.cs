@@ -1,0 +1,3 @@
+namespace com.dalderix.Core;
+
+public sealed record AcceptInviteRequest(string Token, string Password);

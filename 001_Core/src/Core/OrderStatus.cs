@@ -1,0 +1,9 @@
+namespace com.dalderix.Core;
+
+public enum OrderStatus
+{
+    Pending,
+    Paid,
+    Shipped,
+    Refunded,
+}

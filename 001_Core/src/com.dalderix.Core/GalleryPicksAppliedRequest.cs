@@ -1,0 +1,3 @@
+namespace com.dalderix.Core;
+
+public sealed record GalleryPicksAppliedRequest(long Id, DateTimeOffset SentAt, int Missing);

@@ -1,0 +1,3 @@
+namespace com.dalderix.Core;
+
+public sealed record GalleryVisitorRequest( string Name, string Email );

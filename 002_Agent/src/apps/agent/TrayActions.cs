@@ -1,0 +1,3 @@
+namespace com.dalderix.Agent;
+
+public sealed record TrayActions(Action Open, Action SyncNow, Action Quit, Action? SendDiagnostics = null);
