@@ -18,3 +18,8 @@ public sealed record OrderItemInfo(
     int Quantity,
     long UnitPrice,
     bool Downloadable);
+
+/// <summary>The development checkout stand-in's session, as its payment page shows it.</summary>
+public sealed record FakeCheckoutSession(string Id, string Description, long Amount, string Currency);
+
+public sealed record FakeCheckoutPaid(string? Url);

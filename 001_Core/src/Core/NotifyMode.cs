@@ -9,3 +9,7 @@ public enum NotifyMode
     Summary,
     Off,
 }
+
+public sealed record NotificationSettings(NotifyMode Mode);
+
+public sealed record SaveNotificationSettingsRequest(NotifyMode Mode);

@@ -1,10 +1,18 @@
 namespace com.dalderix.Core;
 
-public enum UploadStatus { Uploaded, Deduplicated, HeldAsPending }
-public enum SyncStatus { Uploaded, Deduplicated, Skipped, Pending, Error }
-public enum ManifestStatus { Registered, FileMissing, SizeMismatch }
+/// <summary>Where an upload stands: the bytes the server holds so far, and, when the server hands the
+/// transfer to object storage, the details of that direct transfer.</summary>
+public sealed record UploadStatus(Guid UploadId, long Length, long Received, bool Complete, DirectUpload? Direct = null);
 
-public sealed record StartCatalogBackupResult(bool Unchanged, Guid? ExistingBackupId, UploadStatus Upload);
+/// <summary>A direct (multipart) transfer: the size of each part and the parts already stored.</summary>
+public sealed record DirectUpload(long PartSize, IReadOnlyList<DirectPart> Parts);
+public sealed record DirectPart(int PartNumber, string ETag);
+public sealed record DirectPartRequest(int PartNumber);
+public sealed record DirectPartUrl(int PartNumber, string Url);
+public sealed record DirectCompleteRequest(IReadOnlyList<DirectPart> Parts);
+public enum SyncStatus { Uploaded, Deduplicated, Skipped, Pending, Error }
+
+public sealed record StartCatalogBackupResult(bool Unchanged, Guid? ExistingBackupId, UploadStatus? Upload);
 
 public sealed record CatalogBackupInfo(Guid Id, DateTimeOffset CreatedAt, string Sha256, long Size, long CompressedSize);
 
@@ -21,5 +29,8 @@ public sealed record BackupStatus(int Originals, int OriginalsSafe, int FromSeed
 
 public sealed record ManifestItem(string Uuid, string LrRoot, string RelPath, long Size, string Sha256);
 public sealed record ManifestResult(string Uuid, ManifestStatus Status, string? Detail = null);
+
+public sealed record StorageInfo(long UsedBytes, long? QuotaBytes);
+public sealed record SetQuotaRequest(long? QuotaBytes);
 
 public sealed record AccountInfo(Guid Id, string Name, DateTimeOffset CreatedAt, bool HoldUploads, long BytesStored, int Objects);

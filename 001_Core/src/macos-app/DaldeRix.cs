@@ -169,7 +169,7 @@ public sealed class DaldeRixApiClient
         if (!string.IsNullOrEmpty(q.Collection)) {
             qs.Add("collection=" + Uri.EscapeDataString(q.Collection));
         }
-        if (q.Sort != PhotoSort.Taken) {
+        if (q.Sort != PhotoSort.CaptureTime) {
             qs.Add("sort=" + q.Sort);
         }
         if (q.Desc is { } d) {

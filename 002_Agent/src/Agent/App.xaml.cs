@@ -56,7 +56,7 @@ public partial class App : Application
     {
         try
         {
-            if (!plugin.SourceAvailable || plugin.State() != PluginInstallState.Outdated)
+            if (!plugin.SourceAvailable || plugin.State() != PluginInstallState.UpdateAvailable)
                 return;
             var retired = plugin.Install();
             _log?.LogInformation("Updated the Lightroom plug-in in {Path}{Retired}",

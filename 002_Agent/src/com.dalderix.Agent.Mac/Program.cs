@@ -91,7 +91,7 @@ public sealed class MacStatusItem : NSObject, ITrayIcon
         AddItem(menu, "Quit DaldeRix", "quit:");
         Send(_statusItem, Sel("setMenu:"), menu);
 
-        SetImage(TrayState.Idle);
+        SetImage(TrayState.Ok);
     }
 
     private nint AddItem(nint menu, string title, string? action)
@@ -133,8 +133,8 @@ public sealed class MacStatusItem : NSObject, ITrayIcon
         _shownState = state;
         var symbol = state switch
         {
-            TrayState.Syncing => "arrow.triangle.2.circlepath",
-            TrayState.Error => "exclamationmark.triangle",
+            TrayState.Busy => "arrow.triangle.2.circlepath",
+            TrayState.Attention => "exclamationmark.triangle",
             _ => "externaldrive.badge.checkmark",
         };
         using var name = new NSString(symbol);

@@ -80,7 +80,7 @@ public sealed class AgentService : IAsyncDisposable
         _folders = new FolderBackupEngine(state, engine.Api, new FileUploader(state, engine.Api, _log)
         {
             Quota = engine.Quota, ChunkSize = engine.Options.UploadChunkSize, Limiter = engine.Options.Limiter,
-        }, logger: _log);
+        }, log: _log);
         _folders.Options.ExcludeVideos = state.ExcludeVideos;
         _picks = new GalleryPicksRelay(state, engine, _log);
 
@@ -197,11 +197,10 @@ public sealed class AgentService : IAsyncDisposable
                     ignoreChangeMonitor: responding.Contains(root), ct: ct);
                 // if the pause lifted (a full scan is never paused), say what got picked up
                 // rather than leaving "waiting for you" up while Activity flips to Syncing
-                if (pausedFirst != null && _state.GetFolderSource(root).PausedReason == null && r.Changes != null)
+                if (pausedFirst != null && _state.GetFolderSource(root).PausedReason == null)
                 {
-                    var c = r.Changes;
                     _log.LogInformation("{Root}: {Added:N0} new, {Modified:N0} changed, {Deleted:N0} removed since last time",
-                        root, c.Added, c.Modified, c.Deleted);
+                        root, r.New, r.Changed, r.Deleted);
                     Update(s => s with
                     {
                         LastError = null,
@@ -236,7 +235,7 @@ public sealed class AgentService : IAsyncDisposable
             // a scan that succeeded clears this root's error, even if another root's failure is
             // still outstanding and old statuses are carried over
             if (errors is not null && !errors.ContainsKey(root)) error = null;
-            return new FolderStatus(root, counts.Done, counts.Queued, src.LastFullScan, src.PausedReason, error, _watcher.IsWatching(root));
+            return new FolderStatus(root, counts.Done, counts.Done + counts.Queued, src.LastFullScan, src.PausedReason, error, _watcher.IsWatching(root));
         }).ToList();
 
     public void Start()
@@ -345,10 +344,7 @@ public sealed class AgentService : IAsyncDisposable
             Update(s => s with { CatalogPath = path, Lightroom = null,
                 LastError = path is null ? null : "Catalog file not found",
                 Problem = path is null ? ProblemKind.None : ProblemKind.CatalogMissing });
-            return new SyncReport
-            {
-                Catalog = new CatalogSyncState { CatalogId = "", LastStatus = "no-changes", LastError = "Catalog path not configured" },
-            };
+            return SyncReport.Skipped(path);
         }
 
         _syncRequested = false;
@@ -356,16 +352,16 @@ public sealed class AgentService : IAsyncDisposable
         // Decided before the lock probe: when the shadow filesystem is there, the probe
         // cannot see why an open is failing, and the file can be read openly anyway.
         if (state.ProbeIsUnreliable()) state = state with { CatalogLocked = false };
-        if (state.OpenHandles.Count > 0 || state.LockfilePresent || state.CatalogLocked)
+        if (state.OpenHandles.Count > 0 || state.LockFilePresent || state.CatalogLocked)
         {
-            var sawOpen = _status.Lightroom?.OpenHandles.Count > 0 || _status.Lightroom?.LockfilePresent == true
+            var sawOpen = _status.Lightroom?.OpenHandles.Count > 0 || _status.Lightroom?.LockFilePresent == true
                 || _status.Activity == SyncActivity.Syncing;
             Update(s => s with { Activity = SyncActivity.WaitingForLightroomToClose, Lightroom = state });
             // a manual "sync now" issued while Lightroom stays open must run rather than bounce
             // forever; only let go once the work was actually deferred by this process seeing
             // Lightroom's handle, not on the first probe of a fresh one
             if (!(force && sawOpen))
-                return new SyncReport { Catalog = new CatalogSyncState { CatalogId = "", LastStatus = "no-changes" } };
+                return SyncReport.Skipped(path);
         }
 
         Update(s => s with { Activity = SyncActivity.Syncing, LastError = null, Problem = ProblemKind.None });
@@ -387,7 +383,7 @@ public sealed class AgentService : IAsyncDisposable
         catch (CatalogInUseException ex)
         {
             Update(s => s with { Activity = SyncActivity.WaitingForLightroomToClose, Lightroom = ex.State });
-            return new SyncReport { Catalog = new CatalogSyncState { CatalogId = "", LastStatus = "no-changes" } };
+            return SyncReport.Skipped(path);
         }
         catch (Exception ex)
         {

@@ -77,7 +77,7 @@ public sealed partial class FolderBackupEngine
     public async Task ResumeAsync(string root, CancellationToken ct = default)
     {
         root = Norm(root);
-        _state.SaveFolderSource(root, null, paused: true);
+        _state.SaveFolderSource(root, null, paused: false);
         if (_state.GetFolderSource(root).SourceId is Guid id) await _api.ResumeSourceAsync(id, ct);
     }
 
@@ -87,14 +87,14 @@ public sealed partial class FolderBackupEngine
     public static bool IsSidecar(string relPath) => relPath.EndsWith(".xmp", StringComparison.OrdinalIgnoreCase);
 
     public async Task<FolderScanReport> ScanAsync(string root, string? label = null, bool confirmMassChange = false,
-        CancellationToken ct = default)
+        bool forceFull = false, bool ignoreChangeMonitor = false, CancellationToken ct = default)
     {
         root = Norm(root);
         var gate = _rootGates.GetOrAdd(root, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(ct);
-        try { return await ScanCoreAsync(root, label, confirmMassChange, ct); }
+        try { return await ScanCoreAsync(root, label, confirmMassChange, forceFull, ignoreChangeMonitor, ct); }
         finally { gate.Release(); }
     }
 
-    internal static bool Accepted(FileReportResult r) => r.Status is FileReportStatus.Added or FileReportStatus.ExistsWithSameContent;
+    internal static bool Accepted(FileReportResult r) => r.Status is FileReportStatus.Recorded or FileReportStatus.Unchanged;
 }

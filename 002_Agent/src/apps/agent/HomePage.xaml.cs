@@ -58,11 +58,11 @@ public partial class HomePage : ContentPage
     {
         switch (_view?.Action)
         {
-            case HomeAction.Restore:
+            case HomeAction.Connect:
                 if (Handler?.MauiContext?.Services.GetService<RestorePage>() is { } restore)
                     await Navigation.PushAsync(restore);
                 break;
-            case HomeAction.PickCatalog:
+            case HomeAction.ChooseCatalog:
                 // The filter is the check: only a file ending in .lrcat is
                 // recorded as the catalog.
                 var picked = await Pickers.PickCatalogAsync();
@@ -80,11 +80,11 @@ public partial class HomePage : ContentPage
             case HomeAction.ResumeFolders:
                 await ResumeFoldersAsync(this, _agent);
                 break;
-            case HomeAction.BackUpNow:
+            case HomeAction.TryAgain:
                 // The same thing as the button, in case somebody taps the row.
                 OnBackUpNow(sender, e);
                 break;
-            case HomeAction.Settings:
+            case HomeAction.TurnOnBackup:
                 await OpenSettingsAsync();
                 break;
         }

@@ -72,7 +72,7 @@ public sealed class UpdateService(Core.AgentService agent, ILogger<UpdateService
         try
         {
             // Never mid-upload: relaunching then would throw away an upload that is nearly done.
-            if (automatic && agent.Status.Activity == Core.SyncActivity.Uploading) return Describe();
+            if (automatic && agent.Status.Activity == Core.SyncActivity.Syncing) return Describe();
 
             using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) };
             var updater = new Core.MacAppUpdater(http, new Uri(FeedBase, "mac/latest.json"));

@@ -96,7 +96,7 @@ public partial class SettingsPage : ContentPage
                 Style = (Style)Application.Current!.Resources["Muted"],
             });
         ResumeButton.IsVisible = s.Folders.Any(f => f.Paused is not null);
-        FullResyncButton.IsEnabled = s.Activity != SyncActivity.Scanning;
+        FullResyncButton.IsEnabled = s.Activity != SyncActivity.Syncing;
 
         DetailsLabel.Text = string.Join('\n', new[]
         {
@@ -126,11 +126,11 @@ public partial class SettingsPage : ContentPage
         var state = _plugin.State();
         PluginInstallLabel.Text = note ?? state switch
         {
-            PluginInstallState.OlderInstalled => "A newer version is ready.",
-            PluginInstallState.Missing => "Not added. With it, your edits are saved while Lightroom is open.",
+            PluginInstallState.UpdateAvailable => "A newer version is ready.",
+            PluginInstallState.NotInstalled => "Not added. With it, your edits are saved while Lightroom is open.",
             _ => "Added. Lightroom loads it when it starts.",
         };
-        PluginInstallButton.Text = state == PluginInstallState.OlderInstalled ? "Update" : "Add to Lightroom";
+        PluginInstallButton.Text = state == PluginInstallState.UpdateAvailable ? "Update" : "Add to Lightroom";
         PluginInstallButton.IsVisible = state != PluginInstallState.UpToDate;
     }
 

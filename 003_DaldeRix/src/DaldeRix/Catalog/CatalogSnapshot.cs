@@ -130,6 +130,7 @@ public sealed class CatalogSnapshot : IDisposable {
   }
 }
 
-public sealed class CatalogInUseException : Exception {
-  public LightroomState State { get; }
+public sealed class CatalogInUseException(string catalogPath, LightroomState state)
+  : Exception($"Lightroom has the catalog open: {catalogPath} ({state})") {
+  public LightroomState State { get; } = state;
 }

@@ -11,6 +11,10 @@ public sealed record LightroomState(bool LockFilePresent, bool ProcessRunning, b
   public override string ToString() => IsClosed
     ? "Lightroom closed"
     : $"Lightroom open ({(LockFilePresent ? "lock file" : "")}{(LockFilePresent && ProcessRunning ? ", " : "")}{(ProcessRunning ? "process running" : "")})";
+
+  public IReadOnlyCollection<int> OpenHandles { get; init; } = [];
+  public bool CatalogLocked { get; init; }
+  public bool ProbeIsUnreliable() => throw new NotImplementedException("Back up now: the catalog");
 }
 
 public sealed class LightroomLockDetector {

@@ -66,11 +66,11 @@ public static class LrSchema {
     return new SchemaCheckResult(
       IsCompatible: missing.Count == 0,
       Missing: missing,
-      OptionalMissing: optionalMissing,
+      Warnings: optionalMissing,
       DbVersion: version,
-      PresentOptional: presentOptional,
+      OptionalTablesPresent: presentOptional,
       HasIptcTitle: iptcTitle,
-      HasPersonFlag: personFlag
+      HasKeywordType: personFlag
     );
   }
 

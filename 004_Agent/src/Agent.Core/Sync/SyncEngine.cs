@@ -5,4 +5,54 @@ public sealed record SyncReport(string CatalogPath, int Upserts, int Deletes, in
 {
     public required FileSyncReport Files { get; init; }
     public required CatalogBackupReport CatalogBackup { get; init; }
+
+    /// <summary>A pass that did not run: no catalog, or Lightroom holding it.</summary>
+    public static SyncReport Skipped(string? catalogPath) =>
+        new(catalogPath ?? "", 0, 0, 0, null, TimeSpan.Zero, false)
+        {
+            Files = new FileSyncReport(0, 0, 0, 0, 0, 0),
+            CatalogBackup = new CatalogBackupReport(true, false, 0, 0, null),
+        };
+}
+
+/// <summary>What one upload pass did with the photos' files.</summary>
+public sealed record FileSyncReport(int Uploaded, int Cached, int Failed, int Skipped, long BytesUploaded, long BytesCached)
+{
+    /// <summary>How the service answered the manifest, by status.</summary>
+    public Dictionary<ManifestStatus, int> Manifest { get; init; } = new();
+}
+
+/// <summary>What one catalog backup step did: nothing to send, or the copy uploaded.</summary>
+public sealed record CatalogBackupReport(bool Skipped, bool Uploaded, long Size, long CompressedLength, string? Sha256);
+
+/// <summary>
+/// One sync pass over a catalog, and the calls the agent makes to the service on its behalf.
+/// </summary>
+public sealed class SyncEngine
+{
+    public SyncEngine(AgentStateStore state, DaldeRixApiClient api, IDeviceKeyStore keys,
+        com.dalderix.Catalog.LightroomLockDetector detector, SyncEngineOptions options,
+        Microsoft.Extensions.Logging.ILogger<SyncEngine>? log = null)
+    {
+        Api = api; Options = options;
+    }
+
+    public DaldeRixApiClient Api { get; }
+    public UploadQuota Quota { get; } = new();
+    public SyncEngineOptions Options { get; }
+
+    public Task<SyncReport> SyncOnceAsync(string catalogPath, IProgress<string>? progress = null, bool forceFullScan = false,
+        CancellationToken ct = default) => throw new NotImplementedException("Back up now: the catalog");
+    public Task<BackupStatus?> GetBackupStatusAsync(string catalogPath, CancellationToken ct = default) =>
+        throw new NotImplementedException("Back up now: the catalog");
+    public Task PushPluginPatchesAsync(string catalogPath, IReadOnlyList<PhotoPatch> patches, CancellationToken ct = default) =>
+        throw new NotImplementedException("Lightroom plug-in bridge");
+    public Task<bool> UploadPluginRenditionAsync(string catalogPath, string uuid, double editTime, byte[] jpeg,
+        CancellationToken ct = default) => throw new NotImplementedException("Lightroom plug-in bridge");
+    public Task<bool> UploadGalleryExportAsync(string catalogPath, string uuid, double editTime, string filePath, string? size,
+        double? duration, CancellationToken ct = default) => throw new NotImplementedException("Lightroom plug-in bridge");
+    public Task<GalleryExportsWanted?> GetWantedGalleryExportsAsync(string catalogPath, CancellationToken ct = default) =>
+        throw new NotImplementedException("Lightroom plug-in bridge");
+    public Task<DiagnosticsReceipt> SendDiagnosticsAsync(Stream zip, string? note, CancellationToken ct = default) =>
+        throw new NotImplementedException("Send diagnostics and the log file");
 }

@@ -9,9 +9,9 @@ namespace com.dalderix.Agent.Core;
 public sealed record AgentStatus
 {
     public IReadOnlyList<FolderStatus> Folders { get; init; } = [];
-    public required string CatalogPath { get; init; }
+    public string? CatalogPath { get; init; }
     public bool PluginLive { get; init; }
-    public LightroomState Lightroom { get; init; }
+    public LightroomState? Lightroom { get; init; }
     public SyncActivity Activity { get; init; }
     public DateTimeOffset? LastSyncAt { get; init; }
     public SyncReport? LastReport { get; init; }
@@ -19,9 +19,13 @@ public sealed record AgentStatus
     public int PhotosSynced { get; init; }
     public int PendingBatches { get; init; }
     public bool UploadsEnabled { get; init; }
-    public (int Assets, int Found, int Wanted, int Cached) Files { get; init; }
+    public (int Uploaded, int Previews, int Total, int Cloud) Files { get; init; }
     public BackupStatus? Server { get; init; }
     public ProblemKind Problem { get; init; }
     public int VideosSkipped { get; init; }
     public QuotaFull? Quota { get; init; }
 }
+
+/// <summary>One backup folder as the settings page lists it: Protected of Known files backed up.</summary>
+public sealed record FolderStatus(string Root, int Protected, int Known, DateTimeOffset? LastFullScan, string? Paused,
+    string? Error, bool Watching);

@@ -172,7 +172,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
             }
             catch (IOException) { } // evicted between lookup and read: decode locally
         }
-        return (RenditionMaker.Make(w.LocalPath, w.FileFormat, w.Orientation), RenditionSource.Local, 0.0);
+        return (RenditionMaker.Make(w.LocalPath, w.FileFormat, w.Orientation), RenditionSource.Original, 0.0);
     }
 
     /// <summary>One plugin-prepared rendition PUT, with the same bookkeeping as a local one.</summary>
@@ -180,9 +180,9 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
         double editTime, byte[] jpeg, CancellationToken ct)
     {
         var accepted = await api.PutRenditionAsync(catalogId, uuid, jpeg,
-            RenditionSource.Plugin, editTime, 2048.ToString(), ct);
+            RenditionSource.PluginExport, editTime, 2048.ToString(), ct);
         Quota?.Accepted();
-        state.RecordRendition(catalogPath, uuid, accepted ? RenditionSource.Plugin : null, accepted ? editTime : null, editTime);
+        state.RecordRendition(catalogPath, uuid, accepted ? RenditionSource.PluginExport : null, accepted ? editTime : null, editTime);
         return accepted;
     }
 

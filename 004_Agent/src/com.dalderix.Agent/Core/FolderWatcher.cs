@@ -90,6 +90,9 @@ public sealed class FolderWatcher : IDisposable
         return ready;
     }
 
+    /// <summary>Roots that had a change within the last <paramref name="window"/>.</summary>
+    public IReadOnlySet<string> RecentlyChanged(TimeSpan window) => throw new NotImplementedException("Folder backup");
+
     /// <summary>True if a watcher is currently bound on <paramref name="root"/> — using the same
     /// normalization <see cref="Watch"/> keys on.</summary>
     public bool IsWatching(string root)

@@ -41,7 +41,7 @@ public partial class SetupPage : ContentPage
         _log = log;
         _steps = [WelcomeStep, ConnectStep, CatalogStep, OptionsStep, DoneStep];
 
-        PluginRow.IsVisible = _plugin.SourceAvailable && _plugin.State() != PluginInstallState.Installed;
+        PluginRow.IsVisible = _plugin.SourceAvailable && _plugin.State() != PluginInstallState.UpToDate;
         VideosSwitch.IsToggled = !agent.ExcludeVideos;
 
         // A development build can start at a later step.

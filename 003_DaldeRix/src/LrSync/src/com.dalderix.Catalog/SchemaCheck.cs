@@ -24,7 +24,8 @@ public sealed record SchemaCheckResult(
 /// <summary>
 /// Thrown when a catalog is not compatible; carries the schema check result.
 /// </summary>
-public sealed class IncompatibleCatalogException : System.Exception
+public sealed class IncompatibleCatalogException(SchemaCheckResult result)
+    : System.Exception("The catalog can't be read: " + result)
 {
-    public SchemaCheckResult Result { get; }
+    public SchemaCheckResult Result { get; } = result;
 }
