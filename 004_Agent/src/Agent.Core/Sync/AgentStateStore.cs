@@ -1,15 +1,40 @@
+using Microsoft.Data.Sqlite;
+
 namespace com.dalderix.Agent.Core;
 
 /// <summary>
 /// The agent's state in one SQLite file: settings, catalogs, photos, the outbox, files and folder sources.
+/// The agent's loops share one instance, so every call takes the store's lock around the one connection.
 /// </summary>
-public sealed class AgentStateStore
+public sealed class AgentStateStore : IDisposable
 {
-    public AgentStateStore(string databasePath) => throw new NotImplementedException("Pairing, the agent's state store, the stand-in service and the example");
+    private const string Schema = """
+        CREATE TABLE IF NOT EXISTS settings (key TEXT PRIMARY KEY, value TEXT NOT NULL);
+        """;
 
-    public string? GetSetting(string key) => throw new NotImplementedException("Pairing, the agent's state store, the stand-in service and the example");
-    public void SetSetting(string key, string? value) => throw new NotImplementedException("Pairing, the agent's state store, the stand-in service and the example");
-    public bool ExcludeVideos => throw new NotImplementedException("Pairing, the agent's state store, the stand-in service and the example");
+    private readonly SqliteConnection _db;
+    private readonly Lock _lock = new();
+
+    /// <summary>Opens the store, making its folder and tables the first time.</summary>
+    public AgentStateStore(string databasePath)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databasePath))!);
+        _db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Pooling = false }.ToString());
+        _db.Open();
+        Execute("PRAGMA journal_mode=WAL;" + Schema);
+    }
+
+    public string? GetSetting(string key) =>
+        Query("SELECT value FROM settings WHERE key = $key", r => r.GetString(0), ("$key", key)).FirstOrDefault();
+
+    /// <summary>Sets a setting; null removes it.</summary>
+    public void SetSetting(string key, string? value) =>
+        Execute(value is null
+            ? "DELETE FROM settings WHERE key = $key"
+            : "INSERT INTO settings (key, value) VALUES ($key, $value) ON CONFLICT (key) DO UPDATE SET value = excluded.value",
+            ("$key", key), ("$value", value));
+
+    public bool ExcludeVideos => GetSetting("exclude_videos") == "1";
 
     public int LivePhotoCount(string catalogPath) => throw new NotImplementedException("Back up now: the catalog");
     public int OutboxCount() => throw new NotImplementedException("Back up now: the catalog");
@@ -30,6 +55,40 @@ public sealed class AgentStateStore
     public FolderSource GetFolderSource(string root) => throw new NotImplementedException("Folder backup");
     public void SaveFolderSource(string root, Guid? sourceId, bool paused, string? reason = null) => throw new NotImplementedException("Folder backup");
     public (int Done, int Queued) FolderCounts(string root) => throw new NotImplementedException("Folder backup");
+
+    public void Dispose()
+    {
+        using (_lock.EnterScope()) _db.Dispose();
+    }
+
+    private int Execute(string sql, params (string Name, object? Value)[] args)
+    {
+        using (_lock.EnterScope())
+        {
+            using var cmd = Command(sql, args);
+            return cmd.ExecuteNonQuery();
+        }
+    }
+
+    private List<T> Query<T>(string sql, Func<SqliteDataReader, T> read, params (string Name, object? Value)[] args)
+    {
+        using (_lock.EnterScope())
+        {
+            using var cmd = Command(sql, args);
+            using var r = cmd.ExecuteReader();
+            var list = new List<T>();
+            while (r.Read()) list.Add(read(r));
+            return list;
+        }
+    }
+
+    private SqliteCommand Command(string sql, (string Name, object? Value)[] args)
+    {
+        var cmd = _db.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return cmd;
+    }
 
     /// <summary>A photo's file with what the uploads know about it.</summary>
     public sealed record FileWork(string Uuid, string LocalPath, long? Size, bool OriginalDone, string? Sha256, string? ManifestSha,

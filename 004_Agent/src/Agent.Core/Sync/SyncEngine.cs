@@ -1,3 +1,7 @@
+using com.dalderix.Catalog;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+
 namespace com.dalderix.Agent.Core;
 
 public sealed record SyncReport(string CatalogPath, int Upserts, int Deletes, int Batches,
@@ -30,19 +34,47 @@ public sealed record CatalogBackupReport(bool Skipped, bool Uploaded, long Size,
 /// </summary>
 public sealed class SyncEngine
 {
+    private readonly AgentStateStore _state;
+    private readonly IDeviceKeyStore _keys;
+    private readonly LightroomLockDetector _detector;
+    private readonly ILogger _log;
+
     public SyncEngine(AgentStateStore state, DaldeRixApiClient api, IDeviceKeyStore keys,
-        com.dalderix.Catalog.LightroomLockDetector detector, SyncEngineOptions options,
-        Microsoft.Extensions.Logging.ILogger<SyncEngine>? log = null)
+        LightroomLockDetector detector, SyncEngineOptions options, ILogger<SyncEngine>? log = null)
     {
+        _state = state; _keys = keys; _detector = detector; _log = log ?? NullLogger<SyncEngine>.Instance;
         Api = api; Options = options;
+        // The stored key goes on the client before anything else is asked of it, so a restarted agent's
+        // first request, whichever it is, already carries it.
+        _keyLoaded = LoadKeyAsync();
+    }
+
+    private readonly Task _keyLoaded;
+
+    private async Task LoadKeyAsync()
+    {
+        if (string.IsNullOrEmpty(Api.DeviceKey) && await _keys.GetAsync() is { Length: > 0 } key) Api.DeviceKey = key;
+    }
+
+    /// <summary>The device key on the client, loaded again if the computer was connected since; none is
+    /// <see cref="NotConnectedException"/>.</summary>
+    private async Task RequireKeyAsync()
+    {
+        await _keyLoaded;
+        if (string.IsNullOrEmpty(Api.DeviceKey)) await LoadKeyAsync();
+        if (string.IsNullOrEmpty(Api.DeviceKey)) throw new NotConnectedException();
     }
 
     public DaldeRixApiClient Api { get; }
     public UploadQuota Quota { get; } = new();
     public SyncEngineOptions Options { get; }
 
-    public Task<SyncReport> SyncOnceAsync(string catalogPath, IProgress<string>? progress = null, bool forceFullScan = false,
-        CancellationToken ct = default) => throw new NotImplementedException("Back up now: the catalog");
+    public async Task<SyncReport> SyncOnceAsync(string catalogPath, IProgress<string>? progress = null, bool forceFullScan = false,
+        CancellationToken ct = default)
+    {
+        await RequireKeyAsync();
+        throw new NotImplementedException("Back up now: the catalog");
+    }
     public Task<BackupStatus?> GetBackupStatusAsync(string catalogPath, CancellationToken ct = default) =>
         throw new NotImplementedException("Back up now: the catalog");
     public Task PushPluginPatchesAsync(string catalogPath, IReadOnlyList<PhotoPatch> patches, CancellationToken ct = default) =>

@@ -1,0 +1,95 @@
+using com.dalderix.Agent.Core;
+using com.dalderix.Catalog;
+using com.dalderix.Core;
+using DaldeRix.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace DaldeRix.Tests;
+
+/// <summary>
+/// The stand-in service hosted in-process on a free loopback port, and an agent's services built against it
+/// in a temporary folder as MauiProgram builds them.
+/// </summary>
+public sealed class TestService : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private TestService(WebApplication app) => _app = app;
+
+    public ServiceState State => _app.Services.GetRequiredService<ServiceState>();
+    public Uri Address => new(_app.Urls.First() + "/");
+
+    public static async Task<TestService> StartAsync(params string[] args)
+    {
+        var app = DaldeRixServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning", .. args]);
+        await app.StartAsync();
+        return new TestService(app);
+    }
+
+    public DaldeRixApiClient Client(string? deviceKey = null) =>
+        new(new HttpClient { BaseAddress = Address }) { OfferDirectUploads = true, DeviceKey = deviceKey };
+
+    /// <summary>Connects a device the way pairing does and returns its key.</summary>
+    public async Task<string> PairAsync(AgentStateStore state)
+    {
+        var api = Client();
+        var pairer = new DevicePairer(api, new StateStoreKeyStore(state), state) { PollInterval = TimeSpan.FromMilliseconds(20) };
+        var pairing = await pairer.StartAsync("Test Mac", "maccatalyst", "1.0");
+        await api.ApprovePairingAsync(pairing.Code);
+        Assert.True(await pairer.WaitAsync(pairing));
+        return api.DeviceKey!;
+    }
+
+    public async ValueTask DisposeAsync() => await _app.DisposeAsync();
+}
+
+/// <summary>A temporary folder, removed afterwards.</summary>
+public sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("dalderix-test-").FullName;
+
+    public string this[string relative] => System.IO.Path.Combine(Path, relative);
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        try { Directory.Delete(Path, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+/// <summary>The agent's services for one data folder, built against a service as the app builds them.</summary>
+public sealed class TestAgent : IAsyncDisposable
+{
+    public required AgentStateStore State { get; init; }
+    public required DaldeRixApiClient Api { get; init; }
+    public required SyncEngine Engine { get; init; }
+    public required PluginBridge Bridge { get; init; }
+    public required AgentService Agent { get; init; }
+
+    public static TestAgent Create(TestService service, string data, Action<SyncEngineOptions>? options = null)
+    {
+        var state = new AgentStateStore(System.IO.Path.Combine(data, "agent-state.db"));
+        var api = service.Client();
+        var detector = new LightroomLockDetector();
+        var o = new SyncEngineOptions
+        {
+            SnapshotDirectory = System.IO.Path.Combine(data, "snapshots"),
+            PendingBackupDirectory = System.IO.Path.Combine(data, "pending-backups"),
+        };
+        options?.Invoke(o);
+        var engine = new SyncEngine(state, api, new StateStoreKeyStore(state), detector, o);
+        var bridge = new PluginBridge { Port = 0 };
+        return new TestAgent
+        {
+            State = state, Api = api, Engine = engine, Bridge = bridge,
+            Agent = new AgentService(engine, state, bridge, detector),
+        };
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Agent.DisposeAsync();
+        State.Dispose();
+    }
+}
