@@ -42,6 +42,25 @@ public partial class HomePage : ContentPage
         if (Handler is null) _agent.StatusChanged -= _onStatus;
     }
 
+    private void Render(AgentStatus s)
+    {
+        _view = HomeText.For(s, _connected);
+        HeadlineLabel.Text = _view.Headline;
+        HeadlineLabel.TextColor = Color(_view.Tone switch
+        {
+            HomeTone.Good => "Good",
+            HomeTone.Working => "Primary",
+            HomeTone.Attention => "Safelight",
+            _ => "WarmGrey",
+        });
+        DetailLabel.Text = _view.Detail;
+        DetailLabel.IsVisible = _view.Detail is not null;
+        LastBackupLabel.Text = s.LastSyncAt is { } at ? Ago(at) : "Not yet";
+        ActionButton.Text = _view.ActionText;
+        ActionButton.IsVisible = _view.Action != HomeAction.None;
+        BackUpNowButton.IsEnabled = s.Activity != SyncActivity.Syncing;
+    }
+
     private static Color Color(string key) => (Color)Application.Current!.Resources[key]!;
 
     private static string Ago(DateTimeOffset t)

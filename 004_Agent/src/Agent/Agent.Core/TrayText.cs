@@ -34,28 +34,16 @@ public static class TrayText
     /// </summary>
     public static string Headline(AgentStatus s)
     {
-        if (s.CatalogPath == null) return "Choose a Lightroom catalog";
-        if (s.Activity == SyncActivity.Error || s.Problem == ProblemKind.CatalogMissing)
+        if (s.CatalogPath == null || s.Activity == SyncActivity.Error || s.Problem == ProblemKind.CatalogMissing)
             return HomeText.For(s, true).Headline;
         if (s.Quota is { } storage && s.UploadsEnabled) return UploadQuota.Headline(storage);
         int paused = s.Folders.Count(f => f.Paused != null);
-        if (paused > 0)
-            return paused == 1 ? "A folder backup is paused" : $"{paused} folder backups are paused";
-        return s.Activity switch
-        {
-            SyncActivity.Syncing => "Backing up…",
-            SyncActivity.WaitingForLightroomToClose =>
-                // While plugin-written catalogs stream changes straight through, Lightroom being open
-                // is normal rather than a condition, so the headline says so instead of implying a
-                // wait that is not happening.
-                s.PluginLive ? "Lightroom open, live changes on" : "Waiting for Lightroom to close",
-            _ => s.LastSyncAt is { } at ? $"Up to date ({at.ToLocalTime():t})" : "Idle"
-        };
+        return paused > 0 ? HomeText.Paused(paused) : HomeText.Doing(s);
     }
 
     public static string? Detail(AgentStatus s)
     {
-        if (!s.UploadsEnabled) return "Photo backup is off";
+        if (!s.UploadsEnabled) return HomeText.BackupOff;
         if (s.Quota is not null) return UploadQuota.Detail;
         if (s.Server is not { Originals: > 0 } server) return null;
         return $"{server.OriginalsSafe:N0} of {server.Originals:N0} originals backed up";
