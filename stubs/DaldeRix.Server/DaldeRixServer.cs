@@ -39,6 +39,8 @@ public static class DaldeRixServer
         });
 
         Pairing.Map(app, state);
+        Catalogs.Map(app, state);
+        Uploads.Map(app, state);
         app.MapGet("/api/sources", () => state.Read(() => state.Sources.Values.Select(s => s.Info()).ToList()));
         return app;
     }

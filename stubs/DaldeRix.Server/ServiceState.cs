@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using com.dalderix.Core;
 
 namespace DaldeRix.Server;
@@ -14,6 +15,11 @@ public sealed class ServiceState
     public Dictionary<Guid, PairingSession> Pairings { get; } = new();
     public Dictionary<string, Device> Devices { get; } = new(StringComparer.Ordinal);
     public Dictionary<Guid, Source> Sources { get; } = new();
+    public Dictionary<Guid, Catalog> Catalogs { get; } = new();
+    public Dictionary<Guid, Upload> Uploads { get; } = new();
+
+    /// <summary>Bytes stored for the account, which the quota is counted against.</summary>
+    public long UsedBytes { get; set; }
 
     public T Read<T>(Func<T> f) { using (Lock.EnterScope()) return f(); }
 
@@ -22,6 +28,24 @@ public sealed class ServiceState
         if (string.IsNullOrEmpty(key)) return null;
         using (Lock.EnterScope()) return Devices.GetValueOrDefault(key);
     }
+
+    /// <summary>Null when <paramref name="bytes"/> more fit; else the refusal, HTTP 507 with the figures.</summary>
+    public IResult? Refuse(long bytes) =>
+        QuotaBytes is { } quota && UsedBytes + bytes > quota
+            ? Results.Json(new { usedBytes = UsedBytes, quotaBytes = quota }, statusCode: StatusCodes.Status507InsufficientStorage)
+            : null;
+
+    /// <summary>A new upload of <paramref name="length"/> bytes that must hash to <paramref name="sha256"/>;
+    /// <paramref name="completed"/> keeps the bytes, under the lock, once they are all in and verified.</summary>
+    public Upload StartUpload(long length, string sha256, Action<byte[]> completed)
+    {
+        var upload = new Upload { Id = Guid.NewGuid(), Length = length, Sha256 = sha256, Completed = completed };
+        Uploads[upload.Id] = upload;
+        if (length == 0) upload.Finish();
+        return upload;
+    }
+
+    public static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 }
 
 public sealed record Device(Guid Id, string Key, string Name, string Platform, string AgentVersion);
@@ -34,6 +58,44 @@ public sealed class PairingSession
     public required DateTimeOffset ExpiresAt { get; init; }
     public required StartPairingRequest Request { get; init; }
     public Device? Device { get; set; }
+}
+
+/// <summary>A catalog as the service keeps it: its photos and its backups.</summary>
+public sealed class Catalog
+{
+    public required Guid Id { get; init; }
+    public required Device Device { get; init; }
+    public required RegisterCatalogRequest Registration { get; init; }
+    public Dictionary<string, PhotoRecord> Photos { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public HashSet<Guid> Batches { get; } = new();
+    public List<(CatalogBackupInfo Info, byte[] Gz)> Backups { get; } = new();
+}
+
+/// <summary>Bytes on their way in, at offsets; complete once all are in and their hash is right.</summary>
+public sealed class Upload
+{
+    public required Guid Id { get; init; }
+    public required long Length { get; init; }
+    public required string Sha256 { get; init; }
+    public required Action<byte[]> Completed { get; init; }
+    public MemoryStream Bytes { get; } = new();
+    public bool Complete { get; private set; }
+
+    public UploadStatus Status() => new(Id, Length, Bytes.Length, Complete);
+
+    /// <summary>Checks the hash and hands the bytes on; a wrong hash starts the upload over.</summary>
+    public bool Finish()
+    {
+        var bytes = Bytes.ToArray();
+        if (ServiceState.Sha256(bytes) != Sha256)
+        {
+            Bytes.SetLength(0);
+            return false;
+        }
+        Complete = true;
+        Completed(bytes);
+        return true;
+    }
 }
 
 public sealed class Source

@@ -27,8 +27,17 @@ public sealed class TestService : IAsyncDisposable
         return new TestService(app);
     }
 
+    /// <summary>While set, every client of this service fails as if it could not be reached.</summary>
+    public bool Down { get; set; }
+
     public DaldeRixApiClient Client(string? deviceKey = null) =>
-        new(new HttpClient { BaseAddress = Address }) { OfferDirectUploads = true, DeviceKey = deviceKey };
+        new(new HttpClient(new Unreachable(this)) { BaseAddress = Address }) { OfferDirectUploads = true, DeviceKey = deviceKey };
+
+    private sealed class Unreachable(TestService service) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            service.Down ? throw new HttpRequestException("Connection refused") : base.SendAsync(request, ct);
+    }
 
     /// <summary>Connects a device the way pairing does and returns its key.</summary>
     public async Task<string> PairAsync(AgentStateStore state)
@@ -44,20 +53,6 @@ public sealed class TestService : IAsyncDisposable
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 }
 
-/// <summary>A temporary folder, removed afterwards.</summary>
-public sealed class TempDir : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("dalderix-test-").FullName;
-
-    public string this[string relative] => System.IO.Path.Combine(Path, relative);
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        try { Directory.Delete(Path, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-    }
-}
-
 /// <summary>The agent's services for one data folder, built against a service as the app builds them.</summary>
 public sealed class TestAgent : IAsyncDisposable
 {
@@ -66,6 +61,17 @@ public sealed class TestAgent : IAsyncDisposable
     public required SyncEngine Engine { get; init; }
     public required PluginBridge Bridge { get; init; }
     public required AgentService Agent { get; init; }
+
+    /// <summary>An agent paired with the service, backing up <paramref name="catalog"/> with photo backup on.</summary>
+    public static async Task<TestAgent> PairedAsync(TestService service, string data, string catalog,
+        Action<SyncEngineOptions>? options = null)
+    {
+        var agent = Create(service, data, options);
+        agent.Api.DeviceKey = await service.PairAsync(agent.State);
+        agent.Agent.CatalogPath = catalog;
+        agent.Agent.UploadsEnabled = true;
+        return agent;
+    }
 
     public static TestAgent Create(TestService service, string data, Action<SyncEngineOptions>? options = null)
     {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Microsoft.Data.Sqlite;
 
 namespace com.dalderix.Catalog;
 
@@ -12,9 +14,15 @@ public sealed record LightroomState(bool LockFilePresent, bool ProcessRunning, b
     ? "Lightroom closed"
     : $"Lightroom open ({(LockFilePresent ? "lock file" : "")}{(LockFilePresent && ProcessRunning ? ", " : "")}{(ProcessRunning ? "process running" : "")})";
 
+  /// <summary>Other processes that have the catalog file open (their ids).</summary>
   public IReadOnlyCollection<int> OpenHandles { get; init; } = [];
+
+  /// <summary>The catalog refuses a reader: whoever has it open holds SQLite's lock on it.</summary>
   public bool CatalogLocked { get; init; }
-  public bool ProbeIsUnreliable() => throw new NotImplementedException("Back up now: the catalog");
+
+  /// <summary>With a write-ahead log beside the catalog, a refused read says nothing about Lightroom, and the
+  /// catalog can be read anyway.</summary>
+  public bool ProbeIsUnreliable() => WalPresent;
 }
 
 public sealed class LightroomLockDetector {
@@ -30,7 +38,29 @@ public sealed class LightroomLockDetector {
     var lockFile = File.Exists(LockFilePath(catalogPath));
     var wal = File.Exists(catalogPath + "-wal");
     var process = CheckProcesses && IsLightroomRunning();
-    return new LightroomState(lockFile, process, wal);
+    return new LightroomState(lockFile, process, wal) { OpenHandles = OpenBy(catalogPath), CatalogLocked = IsLocked(catalogPath) };
+  }
+
+  static int[] OpenBy(string path) {
+    try {
+      using var lsof = Process.Start(new ProcessStartInfo("lsof", ["-t", "--", path]) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+      var pids = lsof.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+      lsof.WaitForExit();
+      return pids.Select(int.Parse).Where(p => p != Environment.ProcessId).ToArray();
+    } catch (Exception e) when (e is System.ComponentModel.Win32Exception or FormatException) { return []; }   // no lsof here
+  }
+
+  static bool IsLocked(string path) {
+    if (!File.Exists(path)) return false;
+    try {
+      using var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+      c.Open();
+      using var cmd = c.CreateCommand();
+      cmd.CommandText = "PRAGMA schema_version";
+      cmd.CommandTimeout = 1;
+      cmd.ExecuteScalar();
+      return false;
+    } catch (SqliteException e) { return e.SqliteErrorCode is 5 or 6; }   // SQLITE_BUSY, SQLITE_LOCKED
   }
 
   public bool IsLightroomRunning() {

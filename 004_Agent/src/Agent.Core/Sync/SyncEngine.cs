@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using com.dalderix.Catalog;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -69,14 +70,122 @@ public sealed class SyncEngine
     public UploadQuota Quota { get; } = new();
     public SyncEngineOptions Options { get; }
 
+    /// <summary>
+    /// One pass: reads what changed in the catalog (only when its file changed since the last pass, or when
+    /// asked for a full scan), keeps it in the outbox, sends the outbox, and backs the catalog file up.
+    /// </summary>
+    /// <exception cref="NotConnectedException">No device key.</exception>
+    /// <exception cref="CatalogInUseException">Lightroom has the catalog open.</exception>
     public async Task<SyncReport> SyncOnceAsync(string catalogPath, IProgress<string>? progress = null, bool forceFullScan = false,
         CancellationToken ct = default)
     {
         await RequireKeyAsync();
-        throw new NotImplementedException("Back up now: the catalog");
+        var started = Stopwatch.StartNew();
+        catalogPath = Path.GetFullPath(catalogPath);
+        var known = _state.GetCatalogState(catalogPath);
+        var stamp = FileStamp(catalogPath);
+        var uploader = Uploader();
+        var backup = Options.BackupCatalog && Options.PendingBackupDirectory is { } spool
+            ? new CatalogBackupUploader(_state, Api, spool, _log) { MinInterval = Options.CatalogBackupInterval, Now = Options.Now }
+            : null;
+
+        var (upserts, deletes, cursor, full) = (0, 0, known?.Cursor, forceFullScan || known?.Cursor is null);
+        Guid catalogId;
+        if (forceFullScan || known?.ServerCatalogId is null || known.FileStamp != stamp || backup?.IsDue(catalogPath) == true)
+        {
+            progress?.Report("Reading the catalog");
+            using var snapshot = CatalogSnapshot.Create(catalogPath, Options.SnapshotDirectory, _detector);
+            var reader = snapshot.CreateReader();
+            var info = reader.ReadInfo();
+            catalogId = known?.ServerCatalogId ?? (await Api.RegisterCatalogAsync(new RegisterCatalogRequest(
+                info.StoreProviderId ?? catalogPath, Path.GetFileNameWithoutExtension(catalogPath), catalogPath,
+                info.DbVersion ?? ""), ct)).CatalogId;
+            (upserts, deletes, cursor) = QueueChanges(catalogPath, catalogId, info.StoreProviderId, reader, full ? null : known?.Cursor, stamp);
+            if (backup is not null) await backup.PrepareAsync(catalogPath, snapshot, ct);
+        }
+        else catalogId = known.ServerCatalogId.Value;
+
+        progress?.Report("Sending changes");
+        var batches = await SendOutboxAsync(ct);
+        var catalogBackup = backup is null
+            ? new CatalogBackupReport(true, false, 0, 0, null)
+            : await backup.UploadPendingAsync(catalogPath, catalogId, uploader, ct);
+        return new SyncReport(catalogPath, upserts, deletes, batches, cursor, started.Elapsed, full)
+        {
+            Files = new FileSyncReport(0, 0, 0, 0, 0, 0),
+            CatalogBackup = catalogBackup,
+        };
     }
-    public Task<BackupStatus?> GetBackupStatusAsync(string catalogPath, CancellationToken ct = default) =>
-        throw new NotImplementedException("Back up now: the catalog");
+
+    /// <summary>
+    /// What changed since <paramref name="since"/> (everything when null), the photos whose keywords or
+    /// collections changed without a new touch time, and the photos gone, cut into batches and kept.
+    /// </summary>
+    private (int Upserts, int Deletes, double? Cursor) QueueChanges(string catalogPath, Guid catalogId, string? localId,
+        CatalogReader reader, double? since, string stamp)
+    {
+        var live = _state.LivePhotos(catalogPath);
+        var fingerprints = reader.ReadMembershipFingerprints();
+        var regrouped = since is null ? [] : live
+            .Where(p => fingerprints.GetValueOrDefault(p.Key.ToUpperInvariant()) != p.Value)
+            .Select(p => p.Key).ToList();
+        var changes = reader.ReadChanges(since, regrouped);
+        var all = reader.ReadAllUuids();
+        var gone = live.Keys.Where(u => !all.Contains(u)).ToList();
+
+        var batches = changes.Photos.Select(p => (Upsert: p, Delete: (string?)null))
+            .Concat(gone.Select(u => (Upsert: (PhotoRecord?)null, Delete: (string?)u)))
+            .Chunk(Math.Max(1, Options.BatchSize))
+            .Select(chunk => new MetadataChangeSet
+            {
+                BatchId = Guid.NewGuid(), CatalogId = catalogId, Source = ChangeSource.Snapshot,
+                Upserts = chunk.Where(c => c.Upsert is not null).Select(c => c.Upsert!).ToList(),
+                Deletes = chunk.Where(c => c.Delete is not null).Select(c => c.Delete!).ToList(),
+            }).ToList();
+        _state.Enqueue(new CatalogSyncState(catalogPath, catalogId, localId, changes.MaxTouchTime, Options.Now(), stamp), batches,
+            all.ToDictionary(u => u, u => fingerprints.GetValueOrDefault(u.ToUpperInvariant()), StringComparer.OrdinalIgnoreCase));
+        if (batches.Count > 0)
+            _log.LogInformation("Catalog {Catalog}: {Upserts} changed, {Deletes} removed, {Batches} batch(es) queued",
+                catalogPath, changes.Photos.Count, gone.Count, batches.Count);
+        return (changes.Photos.Count, gone.Count, changes.MaxTouchTime);
+    }
+
+    /// <summary>Sends the outbox in order, dropping each batch the service accepts. A batch that can't be sent
+    /// stops the sending; it and the rest wait for the next pass.</summary>
+    private async Task<int> SendOutboxAsync(CancellationToken ct)
+    {
+        var sent = 0;
+        foreach (var item in _state.Outbox())
+        {
+            await Api.PushChangesAsync(item.ChangeSet, ct);
+            _state.RemoveFromOutbox(item.BatchId);
+            sent++;
+        }
+        return sent;
+    }
+
+    /// <summary>Size and write time of the catalog and its write-ahead log: a different stamp, a changed catalog.</summary>
+    private static string FileStamp(string catalogPath)
+    {
+        var (db, wal) = (new FileInfo(catalogPath), new FileInfo(catalogPath + "-wal"));
+        return $"{(db.Exists ? db.Length : -1)}:{(db.Exists ? db.LastWriteTimeUtc.Ticks : 0)}:" +
+               $"{(wal.Exists ? wal.Length : -1)}:{(wal.Exists ? wal.LastWriteTimeUtc.Ticks : 0)}";
+    }
+
+    private FileUploader Uploader() => new(_state, Api, _log)
+    {
+        Quota = Quota, ChunkSize = Options.UploadChunkSize, Limiter = Options.Limiter,
+        ManifestBudget = Options.ManifestBudget, ManifestBatch = Options.ManifestBatch,
+    };
+
+    /// <summary>The service's backup status for the catalog; null before it is registered.</summary>
+    public async Task<BackupStatus?> GetBackupStatusAsync(string catalogPath, CancellationToken ct = default)
+    {
+        await RequireKeyAsync();
+        return _state.GetCatalogState(Path.GetFullPath(catalogPath))?.ServerCatalogId is { } id
+            ? await Api.GetBackupStatusAsync(id, ct)
+            : null;
+    }
     public Task PushPluginPatchesAsync(string catalogPath, IReadOnlyList<PhotoPatch> patches, CancellationToken ct = default) =>
         throw new NotImplementedException("Lightroom plug-in bridge");
     public Task<bool> UploadPluginRenditionAsync(string catalogPath, string uuid, double editTime, byte[] jpeg,
