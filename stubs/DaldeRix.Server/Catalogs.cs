@@ -43,7 +43,9 @@ static class Catalogs
         {
             using var _ = state.Lock.EnterScope();
             if (state.Catalogs.GetValueOrDefault(id) is not { } catalog) return Results.NotFound();
-            return Results.Ok(new BackupStatus(catalog.Photos.Count, 0, 0, 0, 0, catalog.Backups.LastOrDefault().Info));
+            return Results.Ok(new BackupStatus(catalog.Photos.Count, catalog.Photos.Keys.Count(catalog.Originals.ContainsKey), 0,
+                catalog.Uploaded, catalog.Photos.Keys.Count(catalog.Renditions.ContainsKey), catalog.Backups.LastOrDefault().Info,
+                catalog.Deduplicated));
         });
 
         app.MapPost("/api/catalogs/{id:guid}/backups", (Guid id, StartCatalogBackupRequest req) =>

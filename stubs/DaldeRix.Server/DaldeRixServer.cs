@@ -16,6 +16,8 @@ public static class DaldeRixServer
         var state = new ServiceState
         {
             QuotaBytes = builder.Configuration.GetValue<long?>("quota-bytes"),
+            DirectFromBytes = builder.Configuration.GetValue("direct-from-bytes", 8L * 1024 * 1024),
+            DirectPartBytes = builder.Configuration.GetValue("direct-part-bytes", 5 * 1024 * 1024),
             PairingLifetime = TimeSpan.FromSeconds(builder.Configuration.GetValue("pairing-seconds", 600)),
         };
         builder.Services.AddSingleton(state);
@@ -41,6 +43,7 @@ public static class DaldeRixServer
         Pairing.Map(app, state);
         Catalogs.Map(app, state);
         Uploads.Map(app, state);
+        PhotoFiles.Map(app, state);
         app.MapGet("/api/sources", () => state.Read(() => state.Sources.Values.Select(s => s.Info()).ToList()));
         return app;
     }

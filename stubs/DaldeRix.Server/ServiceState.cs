@@ -10,6 +10,9 @@ public sealed class ServiceState
 
     public Lock Lock { get; } = new();
     public long? QuotaBytes { get; set; }
+    /// <summary>Uploads at least this long, from an agent that offers it, go straight to object storage.</summary>
+    public long DirectFromBytes { get; set; } = 8 * 1024 * 1024;
+    public int DirectPartBytes { get; set; } = 5 * 1024 * 1024;
     public TimeSpan PairingLifetime { get; set; } = TimeSpan.FromMinutes(10);
 
     public Dictionary<Guid, PairingSession> Pairings { get; } = new();
@@ -17,6 +20,8 @@ public sealed class ServiceState
     public Dictionary<Guid, Source> Sources { get; } = new();
     public Dictionary<Guid, Catalog> Catalogs { get; } = new();
     public Dictionary<Guid, Upload> Uploads { get; } = new();
+    /// <summary>Every file's bytes, once, by SHA-256: originals and folder files share it.</summary>
+    public Dictionary<string, byte[]> Content { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Bytes stored for the account, which the quota is counted against.</summary>
     public long UsedBytes { get; set; }
@@ -37,12 +42,24 @@ public sealed class ServiceState
 
     /// <summary>A new upload of <paramref name="length"/> bytes that must hash to <paramref name="sha256"/>;
     /// <paramref name="completed"/> keeps the bytes, under the lock, once they are all in and verified.</summary>
-    public Upload StartUpload(long length, string sha256, Action<byte[]> completed)
+    public Upload StartUpload(long length, string sha256, Action<byte[]> completed, bool direct = false)
     {
-        var upload = new Upload { Id = Guid.NewGuid(), Length = length, Sha256 = sha256, Completed = completed };
+        var upload = new Upload
+        {
+            Id = Guid.NewGuid(), Length = length, Sha256 = sha256, Completed = completed,
+            PartSize = direct && length >= DirectFromBytes ? DirectPartBytes : 0,
+        };
         Uploads[upload.Id] = upload;
         if (length == 0) upload.Finish();
         return upload;
+    }
+
+    /// <summary>Keeps content; true when it is new, and counts it against the quota.</summary>
+    public bool Store(string sha256, byte[] bytes)
+    {
+        if (!Content.TryAdd(sha256, bytes)) return false;
+        UsedBytes += bytes.Length;
+        return true;
     }
 
     public static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
@@ -68,10 +85,20 @@ public sealed class Catalog
     public required RegisterCatalogRequest Registration { get; init; }
     public Dictionary<string, PhotoRecord> Photos { get; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<Guid> Batches { get; } = new();
+    /// <summary>Each photo's original, by the SHA-256 of its content.</summary>
+    public Dictionary<string, string> Originals { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, Rendition> Renditions { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public int Uploaded { get; set; }
+    public int Deduplicated { get; set; }
     public List<(CatalogBackupInfo Info, byte[] Gz)> Backups { get; } = new();
 }
 
-/// <summary>Bytes on their way in, at offsets; complete once all are in and their hash is right.</summary>
+public sealed record Rendition(byte[] Jpeg, RenditionSource Source, double EditTime, string Size);
+
+/// <summary>
+/// Bytes on their way in, at offsets; complete once all are in and their hash is right. A direct upload
+/// (<see cref="PartSize"/> set) takes numbered parts at signed addresses instead, put together on completion.
+/// </summary>
 public sealed class Upload
 {
     public required Guid Id { get; init; }
@@ -80,8 +107,14 @@ public sealed class Upload
     public required Action<byte[]> Completed { get; init; }
     public MemoryStream Bytes { get; } = new();
     public bool Complete { get; private set; }
+    public int PartSize { get; init; }
+    public SortedDictionary<int, byte[]> Parts { get; } = new();
+    public string Token { get; } = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
 
-    public UploadStatus Status() => new(Id, Length, Bytes.Length, Complete);
+    public UploadStatus Status() => new(Id, Length, Bytes.Length, Complete,
+        PartSize == 0 ? null : new DirectUpload(PartSize, Parts.Select(p => new DirectPart(p.Key, ETag(p.Value))).ToList()));
+
+    public static string ETag(byte[] part) => "\"" + ServiceState.Sha256(part)[..32] + "\"";
 
     /// <summary>Checks the hash and hands the bytes on; a wrong hash starts the upload over.</summary>
     public bool Finish()

@@ -28,7 +28,10 @@ public sealed class TestService : IAsyncDisposable
     }
 
     /// <summary>While set, every client of this service fails as if it could not be reached.</summary>
-    public bool Down { get; set; }
+    public bool Down { get => Fail is not null; set => Fail = value ? _ => true : null; }
+
+    /// <summary>Requests this answers true for fail as if the service could not be reached.</summary>
+    public Func<HttpRequestMessage, bool>? Fail { get; set; }
 
     public DaldeRixApiClient Client(string? deviceKey = null) =>
         new(new HttpClient(new Unreachable(this)) { BaseAddress = Address }) { OfferDirectUploads = true, DeviceKey = deviceKey };
@@ -36,7 +39,7 @@ public sealed class TestService : IAsyncDisposable
     private sealed class Unreachable(TestService service) : DelegatingHandler(new SocketsHttpHandler())
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            service.Down ? throw new HttpRequestException("Connection refused") : base.SendAsync(request, ct);
+            service.Fail?.Invoke(request) == true ? throw new HttpRequestException("Connection refused") : base.SendAsync(request, ct);
     }
 
     /// <summary>Connects a device the way pairing does and returns its key.</summary>

@@ -367,7 +367,8 @@ public sealed class AgentService : IAsyncDisposable
         Update(s => s with { Activity = SyncActivity.Syncing, LastError = null, Problem = ProblemKind.None });
         try
         {
-            var report = await _engine.SyncOnceAsync(path, progress: null, forceFullScan: fullScan, ct: ct);
+            var report = await WithLiveCounts(path, _engine.SyncOnceAsync(path, progress: null, forceFullScan: fullScan, ct: ct), ct);
+            if (DateTimeOffset.UtcNow - _serverCheckedAt >= ServerStatusInterval) await RefreshServerStatusAsync(path, ct);
             Update(s => s with
             {
                 Activity = SyncActivity.Idle,

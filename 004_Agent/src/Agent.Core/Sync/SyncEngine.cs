@@ -101,6 +101,7 @@ public sealed class SyncEngine
                 info.StoreProviderId ?? catalogPath, Path.GetFileNameWithoutExtension(catalogPath), catalogPath,
                 info.DbVersion ?? ""), ct)).CatalogId;
             (upserts, deletes, cursor) = QueueChanges(catalogPath, catalogId, info.StoreProviderId, reader, full ? null : known?.Cursor, stamp);
+            RecordFiles(catalogPath, reader);
             if (backup is not null) await backup.PrepareAsync(catalogPath, snapshot, ct);
         }
         else catalogId = known.ServerCatalogId.Value;
@@ -110,12 +111,36 @@ public sealed class SyncEngine
         var catalogBackup = backup is null
             ? new CatalogBackupReport(true, false, 0, 0, null)
             : await backup.UploadPendingAsync(catalogPath, catalogId, uploader, ct);
+
+        var files = new FileSyncReport(0, 0, 0, 0, 0, 0);
+        if (Options.UploadOriginals || Options.UploadRenditions)
+        {
+            progress?.Report("Backing up the photo files");
+            using var previews = PreviewCache.Open(catalogPath, Options.SnapshotDirectory);
+            files = await uploader.UploadPendingAsync(catalogPath, catalogId, Options.UploadOriginals, Options.UploadRenditions,
+                Options.MaxFilesPerSync, ct, previews);
+        }
         return new SyncReport(catalogPath, upserts, deletes, batches, cursor, started.Elapsed, full)
         {
-            Files = new FileSyncReport(0, 0, 0, 0, 0, 0),
+            Files = files,
             CatalogBackup = catalogBackup,
         };
     }
+
+    /// <summary>Keeps where every photo's file is (only below <see cref="SyncEngineOptions.OnlyUnderFolder"/> when set).</summary>
+    private void RecordFiles(string catalogPath, CatalogReader reader)
+    {
+        var under = Options.OnlyUnderFolder is { } folder
+            ? Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar
+            : null;
+        _state.RecordFiles(catalogPath, reader.ReadFileLocations()
+            .Where(f => under is null || f.Value.AbsolutePath.StartsWith(under, PathUtil.Comparison))
+            .Select(f => (f.Key, f.Value, IsVideo(f.Value))));
+    }
+
+    private static bool IsVideo(PhotoFileLocation f) =>
+        string.Equals(f.FileFormat, "VIDEO", StringComparison.OrdinalIgnoreCase)
+        || FolderBackupOptions.VideoPatterns.Contains("*" + Path.GetExtension(f.AbsolutePath), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// What changed since <paramref name="since"/> (everything when null), the photos whose keywords or
