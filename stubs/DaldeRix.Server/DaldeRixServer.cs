@@ -44,7 +44,7 @@ public static class DaldeRixServer
         Catalogs.Map(app, state);
         Uploads.Map(app, state);
         PhotoFiles.Map(app, state);
-        app.MapGet("/api/sources", () => state.Read(() => state.Sources.Values.Select(s => s.Info()).ToList()));
+        Sources.Map(app, state);
         return app;
     }
 }

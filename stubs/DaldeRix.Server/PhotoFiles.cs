@@ -30,20 +30,18 @@ static class PhotoFiles
         {
             using var _ = state.Lock.EnterScope();
             if (state.Catalogs.GetValueOrDefault(id) is not { } catalog) return Results.NotFound();
-            var known = state.Content.ContainsKey(req.Sha256);
-            if (!known && state.Refuse(req.Length) is { } full) return full;
-            var upload = state.StartUpload(req.Length, req.Sha256, bytes =>
+            if (state.Content.ContainsKey(req.Sha256))
+            {
+                catalog.Originals[req.Uuid] = req.Sha256;
+                catalog.Deduplicated++;
+                return Results.Ok(new UploadStatus(Guid.NewGuid(), req.Length, req.Length, true));
+            }
+            if (state.Refuse(req.Length) is { } full) return full;
+            return Results.Ok(state.StartUpload(req.Length, req.Sha256, bytes =>
             {
                 catalog.Originals[req.Uuid] = req.Sha256;
                 if (state.Store(req.Sha256, bytes)) catalog.Uploaded++;
-                else catalog.Deduplicated++;
-            }, direct: http.Headers.ContainsKey(ApiHeaders.Direct) && !known);
-            if (known && !upload.Complete)
-            {
-                upload.Bytes.Write(state.Content[req.Sha256]);
-                upload.Finish();
-            }
-            return Results.Ok(upload.Status());
+            }, direct: http.Headers.ContainsKey(ApiHeaders.Direct)).Status());
         });
 
         // 409 when what the service holds is at least as good: newer edits, or the same edits from a better source.

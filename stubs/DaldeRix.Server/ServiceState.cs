@@ -131,13 +131,31 @@ public sealed class Upload
     }
 }
 
+/// <summary>A backup folder: every version of every file it reported, deletions included, so it can be read
+/// as of any time.</summary>
 public sealed class Source
 {
     public required Guid Id { get; init; }
+    public required Guid DeviceId { get; init; }
     public required string LocalRoot { get; init; }
     public required string Label { get; init; }
     public DateTimeOffset? LastFullScanAt { get; set; }
     public string? PauseReason { get; set; }
+    public Dictionary<string, List<FileVersion>> Files { get; } = new(StringComparer.Ordinal);
 
-    public SourceInfo Info() => new(Id, LocalRoot, Label, 0, 0, 0, LastFullScanAt, PauseReason != null, PauseReason, null, 0);
+    /// <summary>The files as they were at <paramref name="at"/>: the latest version then whose bytes the service
+    /// holds (a version still being uploaded doesn't hide the one before), unless deleted.</summary>
+    public IEnumerable<(string RelPath, FileVersion Version)> Tree(DateTimeOffset at, ServiceState state) =>
+        Files.Select(f => (f.Key, Version: f.Value.LastOrDefault(v => v.RecordedAt <= at && (v.Deleted || state.Content.ContainsKey(v.Sha256)))))
+            .Where(f => f.Version is { Deleted: false })
+            .Select(f => (f.Key, f.Version!));
+
+    public SourceInfo Info(ServiceState state)
+    {
+        var now = Tree(DateTimeOffset.UtcNow, state).ToList();
+        return new SourceInfo(Id, LocalRoot, Label, now.Count, now.Sum(f => f.Version.Size),
+            Files.Values.Count(v => v[^1].Deleted), LastFullScanAt, PauseReason != null, PauseReason, null, 0);
+    }
 }
+
+public sealed record FileVersion(string Sha256, long Size, DateTimeOffset MTime, DateTimeOffset RecordedAt, bool Deleted = false);

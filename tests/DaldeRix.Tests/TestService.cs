@@ -92,8 +92,19 @@ public sealed class TestAgent : IAsyncDisposable
         return new TestAgent
         {
             State = state, Api = api, Engine = engine, Bridge = bridge,
-            Agent = new AgentService(engine, state, bridge, detector),
+            Agent = new AgentService(engine, state, bridge, detector) { PollInterval = TimeSpan.FromMilliseconds(100) },
         };
+    }
+
+    /// <summary>Waits for the agent's loops to bring about <paramref name="done"/>.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting for the agent");
+            await Task.Delay(50);
+        }
     }
 
     public async ValueTask DisposeAsync()

@@ -189,9 +189,13 @@ public sealed class AgentService : IAsyncDisposable
 
         var errors = new Dictionary<string, string>();
         var roots = BackupFolders();
+        // every volume is asked at once, so one that has gone dead costs one timeout, not one per folder
+        var answering = await Probe.RespondingAsync(roots, ct);
+        _watcher.Watch(roots, answering);
         foreach (var root in roots)
             try
             {
+                if (!answering.Contains(root)) throw new IOException($"{root} isn't there, or its disk doesn't answer");
                 var pausedFirst = _state.GetFolderSource(root).PausedReason;
                 var r = await _folders.ScanAsync(root, forceFull: force,
                     ignoreChangeMonitor: responding.Contains(root), ct: ct);

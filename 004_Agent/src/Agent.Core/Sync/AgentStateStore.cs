@@ -24,6 +24,9 @@ public sealed class AgentStateStore : IDisposable
             sha256 TEXT, upload_id TEXT, original_done INTEGER NOT NULL DEFAULT 0, manifest_sha TEXT, manifest_status TEXT,
             rendition_source INTEGER, rendition_edit_time REAL, rendition_touch REAL, error TEXT,
             PRIMARY KEY (catalog, uuid));
+        CREATE TABLE IF NOT EXISTS folder_sources (root TEXT PRIMARY KEY, source_id TEXT, paused_reason TEXT, last_full_scan TEXT);
+        CREATE TABLE IF NOT EXISTS folder_files (root TEXT NOT NULL, rel_path TEXT NOT NULL, size INTEGER NOT NULL,
+            mtime INTEGER NOT NULL, sha256 TEXT NOT NULL, done INTEGER NOT NULL, PRIMARY KEY (root, rel_path));
         """;
 
     private readonly SqliteConnection _db;
@@ -235,9 +238,42 @@ public sealed class AgentStateStore : IDisposable
             WHERE catalog = $catalog AND uuid = $uuid
             """, ("$catalog", catalogPath), ("$uuid", uuid), ("$sha", sha256), ("$status", status.ToString()));
 
-    public FolderSource GetFolderSource(string root) => throw new NotImplementedException("Folder backup");
-    public void SaveFolderSource(string root, Guid? sourceId, bool paused, string? reason = null) => throw new NotImplementedException("Folder backup");
-    public (int Done, int Queued) FolderCounts(string root) => throw new NotImplementedException("Folder backup");
+    /// <summary>A backup folder's source; an empty one for a folder never scanned.</summary>
+    public FolderSource GetFolderSource(string root) =>
+        Query("SELECT source_id, paused_reason, last_full_scan FROM folder_sources WHERE root = $root",
+            r => new FolderSource(r.IsDBNull(0) ? null : Guid.Parse(r.GetString(0)), Str(r, 1),
+                r.IsDBNull(2) ? null : DateTimeOffset.Parse(r.GetString(2))), ("$root", root)).FirstOrDefault()
+        ?? new FolderSource(null, null, null);
+
+    /// <summary>Keeps the source id (null keeps the one known), pauses with a reason or lifts the pause, and
+    /// notes when the folder was last walked.</summary>
+    public void SaveFolderSource(string root, Guid? sourceId, bool paused, string? reason = null, DateTimeOffset? scannedAt = null) =>
+        Execute("""
+            INSERT INTO folder_sources (root, source_id, paused_reason, last_full_scan) VALUES ($root, $id, $reason, $at)
+            ON CONFLICT (root) DO UPDATE SET source_id = COALESCE($id, source_id),
+                paused_reason = CASE WHEN $paused THEN COALESCE($reason, paused_reason) END, last_full_scan = COALESCE($at, last_full_scan)
+            """, ("$root", root), ("$id", sourceId?.ToString()), ("$paused", paused),
+            ("$reason", paused ? reason ?? "Paused" : null), ("$at", scannedAt?.ToString("O")));
+
+    /// <summary>Files of a backup folder backed up (Done) and still to go (Queued).</summary>
+    public (int Done, int Queued) FolderCounts(string root) =>
+        Query("SELECT COALESCE(SUM(done), 0), COALESCE(SUM(1 - done), 0) FROM folder_files WHERE root = $root",
+            r => (r.GetInt32(0), r.GetInt32(1)), ("$root", root))[0];
+
+    /// <summary>The files of a backup folder as last seen, by path below it.</summary>
+    public Dictionary<string, FolderFile> FolderFiles(string root) =>
+        Query("SELECT rel_path, size, mtime, sha256, done FROM folder_files WHERE root = $root",
+            r => new FolderFile(r.GetString(0), r.GetInt64(1), r.GetInt64(2), r.GetString(3), r.GetBoolean(4)), ("$root", root))
+            .ToDictionary(f => f.RelPath, PathUtil.Comparer);
+
+    public void SaveFolderFile(string root, FolderFile f) =>
+        Execute("""
+            INSERT INTO folder_files (root, rel_path, size, mtime, sha256, done) VALUES ($root, $rel, $size, $mtime, $sha, $done)
+            ON CONFLICT (root, rel_path) DO UPDATE SET size = $size, mtime = $mtime, sha256 = $sha, done = $done
+            """, ("$root", root), ("$rel", f.RelPath), ("$size", f.Size), ("$mtime", f.MTime), ("$sha", f.Sha256), ("$done", f.Done));
+
+    public void RemoveFolderFile(string root, string relPath) =>
+        Execute("DELETE FROM folder_files WHERE root = $root AND rel_path = $rel", ("$root", root), ("$rel", relPath));
 
     public void Dispose()
     {
@@ -283,6 +319,9 @@ public sealed class AgentStateStore : IDisposable
 
     /// <summary>A photo's file waiting for the manifest: its place under its root and its hash, once known.</summary>
     public sealed record HashWork(string Uuid, string LocalPath, string? RootPath, string? RelPath, long Size, string? Sha256, string? ManifestSha);
+
+    /// <summary>A file of a backup folder: what it was when last seen (write time in ticks), and whether the service has it.</summary>
+    public sealed record FolderFile(string RelPath, long Size, long MTime, string Sha256, bool Done);
 
     /// <summary>A backup folder's source on the service, its pause and its last full scan.</summary>
     public sealed record FolderSource(Guid? SourceId, string? PausedReason, DateTimeOffset? LastFullScan);

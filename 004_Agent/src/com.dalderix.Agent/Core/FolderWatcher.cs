@@ -90,8 +90,14 @@ public sealed class FolderWatcher : IDisposable
         return ready;
     }
 
-    /// <summary>Roots that had a change within the last <paramref name="window"/>.</summary>
-    public IReadOnlySet<string> RecentlyChanged(TimeSpan window) => throw new NotImplementedException("Folder backup");
+    /// <summary>Roots that had a change event within the last <paramref name="window"/>: their files may be
+    /// written again faster than a write time can tell.</summary>
+    public IReadOnlySet<string> RecentlyChanged(TimeSpan window)
+    {
+        var now = DateTimeOffset.UtcNow;
+        using var _ = _lock.EnterScope();
+        return _lastEvent.Where(kv => now - kv.Value <= window).Select(kv => kv.Key).ToHashSet(PathUtil.Comparer);
+    }
 
     /// <summary>True if a watcher is currently bound on <paramref name="root"/> — using the same
     /// normalization <see cref="Watch"/> keys on.</summary>
