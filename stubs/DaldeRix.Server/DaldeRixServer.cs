@@ -45,6 +45,7 @@ public static class DaldeRixServer
         Uploads.Map(app, state);
         PhotoFiles.Map(app, state);
         Sources.Map(app, state);
+        Galleries.Map(app, state);
         return app;
     }
 }

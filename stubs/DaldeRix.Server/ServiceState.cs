@@ -22,6 +22,9 @@ public sealed class ServiceState
     public Dictionary<Guid, Upload> Uploads { get; } = new();
     /// <summary>Every file's bytes, once, by SHA-256: originals and folder files share it.</summary>
     public Dictionary<string, byte[]> Content { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<Guid, Gallery> Galleries { get; } = new();
+    /// <summary>Lists visitors sent, as the agents read them; Applied once Lightroom has them.</summary>
+    public List<(GalleryPickChange Change, bool Applied)> PickChanges { get; } = new();
 
     /// <summary>Bytes stored for the account, which the quota is counted against.</summary>
     public long UsedBytes { get; set; }
@@ -88,6 +91,8 @@ public sealed class Catalog
     /// <summary>Each photo's original, by the SHA-256 of its content.</summary>
     public Dictionary<string, string> Originals { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, Rendition> Renditions { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>What the plug-in exported for galleries, by photo and size ("poster", "full", ...).</summary>
+    public Dictionary<(string Uuid, string Size), (double EditTime, byte[] Bytes)> GalleryExports { get; } = new();
     public int Uploaded { get; set; }
     public int Deduplicated { get; set; }
     public List<(CatalogBackupInfo Info, byte[] Gz)> Backups { get; } = new();
@@ -159,3 +164,24 @@ public sealed class Source
 }
 
 public sealed record FileVersion(string Sha256, long Size, DateTimeOffset MTime, DateTimeOffset RecordedAt, bool Deleted = false);
+
+/// <summary>A client gallery over a catalog collection, with one pick list and its visitors (by token).</summary>
+public sealed class Gallery
+{
+    public required Guid Id { get; init; }
+    public required Catalog Catalog { get; init; }
+    public required string CollectionPath { get; init; }
+    public required string Slug { get; init; }
+    public Guid ListId { get; } = Guid.NewGuid();
+    public string ListName => "Picks";
+    public Dictionary<string, (string Name, List<string> Picks)> Visitors { get; } = new(StringComparer.Ordinal);
+
+    public IEnumerable<string> Photos => Catalog.Photos.Values
+        .Where(p => p.Collections.Contains(CollectionPath, StringComparer.OrdinalIgnoreCase)).Select(p => p.Uuid);
+
+    public GalleryInfo Info() => new()
+    {
+        Id = Id, CatalogId = Catalog.Id, CollectionPath = CollectionPath, Title = CollectionPath.Split('/')[^1], Slug = Slug,
+        Enabled = true, Favorites = true, PhotoCount = Photos.Count(), Lists = [new GalleryListInfo(ListId, ListName, null, null)],
+    };
+}

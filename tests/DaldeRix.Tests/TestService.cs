@@ -92,7 +92,10 @@ public sealed class TestAgent : IAsyncDisposable
         return new TestAgent
         {
             State = state, Api = api, Engine = engine, Bridge = bridge,
-            Agent = new AgentService(engine, state, bridge, detector) { PollInterval = TimeSpan.FromMilliseconds(100) },
+            Agent = new AgentService(engine, state, bridge, detector)
+            {
+                PollInterval = TimeSpan.FromMilliseconds(100), GalleryExportInterval = TimeSpan.Zero,
+            },
         };
     }
 

@@ -211,14 +211,63 @@ public sealed class SyncEngine
             ? await Api.GetBackupStatusAsync(id, ct)
             : null;
     }
-    public Task PushPluginPatchesAsync(string catalogPath, IReadOnlyList<PhotoPatch> patches, CancellationToken ct = default) =>
-        throw new NotImplementedException("Lightroom plug-in bridge");
-    public Task<bool> UploadPluginRenditionAsync(string catalogPath, string uuid, double editTime, byte[] jpeg,
-        CancellationToken ct = default) => throw new NotImplementedException("Lightroom plug-in bridge");
-    public Task<bool> UploadGalleryExportAsync(string catalogPath, string uuid, double editTime, string filePath, string? size,
-        double? duration, CancellationToken ct = default) => throw new NotImplementedException("Lightroom plug-in bridge");
-    public Task<GalleryExportsWanted?> GetWantedGalleryExportsAsync(string catalogPath, CancellationToken ct = default) =>
-        throw new NotImplementedException("Lightroom plug-in bridge");
+    /// <summary>
+    /// The service's id for the catalog. While Lightroom holds the catalog no pass can have registered it, so it
+    /// is registered by its path here.
+    /// </summary>
+    private async Task<Guid> CatalogIdAsync(string catalogPath, CancellationToken ct)
+    {
+        await RequireKeyAsync();
+        catalogPath = Path.GetFullPath(catalogPath);
+        if (_state.GetCatalogState(catalogPath)?.ServerCatalogId is { } id) return id;
+        id = (await Api.RegisterCatalogAsync(new RegisterCatalogRequest(catalogPath,
+            Path.GetFileNameWithoutExtension(catalogPath), catalogPath, ""), ct)).CatalogId;
+        _state.SaveCatalogState(new CatalogSyncState(catalogPath, id, null, null, null, null));
+        return id;
+    }
+
+    /// <summary>The plug-in's live edits, sent as one change set of patches.</summary>
+    public async Task PushPluginPatchesAsync(string catalogPath, IReadOnlyList<PhotoPatch> patches, CancellationToken ct = default)
+    {
+        if (patches.Count == 0) return;
+        var result = await Api.PushChangesAsync(new MetadataChangeSet
+        {
+            BatchId = Guid.NewGuid(), CatalogId = await CatalogIdAsync(catalogPath, ct), Source = ChangeSource.Plugin, Patches = patches,
+        }, ct);
+        _log.LogInformation("Plug-in changes: {Patched} patched, {Skipped} not known yet", result.Patched, result.Skipped);
+    }
+
+    /// <summary>A rendition the plug-in made; false when the service has one at least as fresh.</summary>
+    public async Task<bool> UploadPluginRenditionAsync(string catalogPath, string uuid, double editTime, byte[] jpeg,
+        CancellationToken ct = default) =>
+        await Uploader().UploadPluginRenditionAsync(catalogPath, await CatalogIdAsync(catalogPath, ct), uuid, editTime, jpeg, ct);
+
+    /// <summary>
+    /// A gallery export the plug-in made: a poster in one request, a full-size image or a video as a chunked
+    /// upload. False when the service has a newer one.
+    /// </summary>
+    public async Task<bool> UploadGalleryExportAsync(string catalogPath, string uuid, double editTime, string filePath, string? size,
+        double? duration, CancellationToken ct = default)
+    {
+        var catalogId = await CatalogIdAsync(catalogPath, ct);
+        if (size is null or "poster")
+            return await Api.PutGalleryExportAsync(catalogId, uuid, await File.ReadAllBytesAsync(filePath, ct), editTime, ct, size);
+        var upload = await Api.StartGalleryExportUploadAsync(catalogId, uuid, new GalleryExportUploadRequest(size, editTime,
+            new FileInfo(filePath).Length, await FileUploader.HashFileAsync(filePath, ct), duration), ct);
+        if (upload is null) return false;
+        await Uploader().SendChunksAsync(upload, filePath, ct);
+        return true;
+    }
+
+    /// <summary>What the service still wants exported for the catalog's galleries; null before it knows the catalog.</summary>
+    public async Task<GalleryExportsWanted?> GetWantedGalleryExportsAsync(string catalogPath, CancellationToken ct = default)
+    {
+        await RequireKeyAsync();
+        return _state.GetCatalogState(Path.GetFullPath(catalogPath))?.ServerCatalogId is { } id
+            ? await Api.GetWantedGalleryExportsAsync(id, ct)
+            : null;
+    }
+
     public Task<DiagnosticsReceipt> SendDiagnosticsAsync(Stream zip, string? note, CancellationToken ct = default) =>
         throw new NotImplementedException("Send diagnostics and the log file");
 }
