@@ -21,6 +21,14 @@ static class Catalogs
             return new RegisterCatalogResponse(catalog.Id);
         });
 
+        // every catalog of the account, for a restore onto any computer
+        app.MapGet("/api/account/catalogs", () => state.Read(() => state.Catalogs.Values.Select(c =>
+        {
+            var latest = c.Backups.LastOrDefault().Info;
+            return new AccountCatalogInfo(c.Id, c.Registration.DisplayName, c.Registration.CatalogPath, c.Device.Name,
+                c.Device.Platform, latest?.CreatedAt, latest?.CompressedSize);
+        }).ToList()));
+
         app.MapPost("/api/catalogs/{id:guid}/changes", (Guid id, MetadataChangeSet set) =>
         {
             using var _ = state.Lock.EnterScope();

@@ -105,6 +105,42 @@ public partial class RestorePage : ContentPage
         });
     }
 
+    private async void OnFind(object? sender, EventArgs e)
+    {
+        FindButton.IsEnabled = false;
+        try
+        {
+            var folders = await _api.ListSourcesAsync();
+            var catalogs = await _api.ListAccountCatalogsAsync();
+            _plan = new RestorePlan(folders, catalogs);
+            _picked.Clear();
+            PlanStack.Children.Clear();
+            foreach (var folder in folders)
+            {
+                AddRow(folder, $"{folder.LocalRoot}: {folder.FilesProtected:N0} files, {Gb(folder.BytesProtected)}");
+            }
+            foreach (var catalog in catalogs)
+            {
+                AddRow(catalog, catalog.LatestBackupSize is { } size
+                    ? $"{catalog.DisplayName} ({catalog.CatalogPath}), from {catalog.DeviceName}: {Gb(size)}"
+                    : $"{catalog.DisplayName} ({catalog.CatalogPath}): no backup yet", catalog.LatestBackupSize is not null);
+            }
+            if (_picked.Count == 0)
+            {
+                PlanStack.Children.Add(new Label { Text = "There is nothing to restore in this account yet." });
+            }
+            TargetPanel.IsVisible = _picked.Count > 0;
+        }
+        catch (HttpRequestException exception)
+        {
+            await DisplayAlertAsync("Can't reach DaldeRix", exception.Message, "OK");
+        }
+        finally
+        {
+            FindButton.IsEnabled = true;
+        }
+    }
+
     private static string Gb(long bytes) => bytes >= 1L << 30
         ? $"{bytes / (double)(1L << 30):N1} GB"
         : $"{bytes / (double)(1L << 20):N0} MB";
