@@ -5,6 +5,7 @@
 using com.dalderix.Agent.Core;
 using com.dalderix.Catalog;
 using com.dalderix.Core;
+using Microsoft.Extensions.Logging;
 
 if (args.Length < 2)
 {
@@ -12,6 +13,8 @@ if (args.Length < 2)
     return 2;
 }
 var (baseUrl, data) = (args[0], Path.GetFullPath(args[1]));
+using var logging = LoggerFactory.Create(b => b.SetMinimumLevel(LogLevel.Information)
+    .AddProvider(new FileLoggerProvider(Path.Combine(data, "agent.log"), LogLevel.Information)));
 
 var state = new AgentStateStore(Path.Combine(data, "agent-state.db"));
 var api = new DaldeRixApiClient(new HttpClient
@@ -28,8 +31,9 @@ var engine = new SyncEngine(state, api, keys, detector, new SyncEngineOptions
 {
     SnapshotDirectory = Path.Combine(data, "snapshots"),
     PendingBackupDirectory = Path.Combine(data, "pending-backups"),
-});
-await using var agent = new AgentService(engine, state, new PluginBridge(), detector);
+}, logging.CreateLogger<SyncEngine>());
+await using var agent = new AgentService(engine, state, new PluginBridge(logging.CreateLogger<PluginBridge>()), detector,
+    logging.CreateLogger<AgentService>());
 
 if (string.IsNullOrEmpty(await keys.GetAsync()))
 {

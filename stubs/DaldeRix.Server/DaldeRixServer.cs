@@ -46,6 +46,7 @@ public static class DaldeRixServer
         PhotoFiles.Map(app, state);
         Sources.Map(app, state);
         Galleries.Map(app, state);
+        Diagnostics.Map(app, state);
         return app;
     }
 }

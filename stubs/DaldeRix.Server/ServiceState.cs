@@ -23,6 +23,7 @@ public sealed class ServiceState
     /// <summary>Every file's bytes, once, by SHA-256: originals and folder files share it.</summary>
     public Dictionary<string, byte[]> Content { get; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<Guid, Gallery> Galleries { get; } = new();
+    public List<(DiagnosticsReceipt Receipt, Device Device, string Note, byte[] Zip)> Diagnostics { get; } = new();
     /// <summary>Lists visitors sent, as the agents read them; Applied once Lightroom has them.</summary>
     public List<(GalleryPickChange Change, bool Applied)> PickChanges { get; } = new();
 

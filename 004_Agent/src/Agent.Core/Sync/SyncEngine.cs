@@ -268,6 +268,10 @@ public sealed class SyncEngine
             : null;
     }
 
-    public Task<DiagnosticsReceipt> SendDiagnosticsAsync(Stream zip, string? note, CancellationToken ct = default) =>
-        throw new NotImplementedException("Send diagnostics and the log file");
+    /// <summary>Sends a diagnostics zip, with the device key, and returns the service's receipt.</summary>
+    public async Task<DiagnosticsReceipt> SendDiagnosticsAsync(Stream zip, string? note, CancellationToken ct = default)
+    {
+        await RequireKeyAsync();
+        return await Api.SendDiagnosticsAsync(zip, note, ct);
+    }
 }
