@@ -16,7 +16,7 @@ public static class DaldeRixServer
         var state = new ServiceState
         {
             QuotaBytes = builder.Configuration.GetValue<long?>("quota-bytes"),
-            DirectFromBytes = builder.Configuration.GetValue("direct-from-bytes", 8L * 1024 * 1024),
+            DirectFromBytes = builder.Configuration.GetValue("direct-from-bytes", 0L),
             DirectPartBytes = builder.Configuration.GetValue("direct-part-bytes", 5 * 1024 * 1024),
             PairingLifetime = TimeSpan.FromSeconds(builder.Configuration.GetValue("pairing-seconds", 600)),
         };

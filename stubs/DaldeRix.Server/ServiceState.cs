@@ -10,8 +10,8 @@ public sealed class ServiceState
 
     public Lock Lock { get; } = new();
     public long? QuotaBytes { get; set; }
-    /// <summary>Uploads at least this long, from an agent that offers it, go straight to object storage.</summary>
-    public long DirectFromBytes { get; set; } = 8 * 1024 * 1024;
+    /// <summary>Uploads from an agent that offers it go straight to object storage, when at least this long.</summary>
+    public long DirectFromBytes { get; set; }
     public int DirectPartBytes { get; set; } = 5 * 1024 * 1024;
     public TimeSpan PairingLifetime { get; set; } = TimeSpan.FromMinutes(10);
 

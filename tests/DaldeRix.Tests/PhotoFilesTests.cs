@@ -69,7 +69,7 @@ public class PhotoFilesTests
     [Fact]
     public async Task An_upload_cut_off_midway_resumes_from_the_services_offset()
     {
-        await using var service = await TestService.StartAsync();
+        await using var service = await TestService.StartAsync("--direct-from-bytes", "1000000");
         using var dir = new TempDir();
         var cat = TestCatalog.Create(dir["Lightroom"], "Test.lrcat", dir["Photos"]);
         var photo = Jpeg(200, 150, SKColors.Green, noise: true);

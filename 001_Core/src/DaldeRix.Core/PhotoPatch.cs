@@ -11,8 +11,8 @@ public sealed record PhotoPatch
     public int? Rating { get; init; }
     public int? Pick { get; init; }
     public string? ColorLabel { get; init; }
-    public IReadOnlyList<string> Keywords { get; init; }
+    public IReadOnlyList<string>? Keywords { get; init; }
     public DateTimeOffset? CaptureTime { get; init; }
     public string? FileName { get; init; }
-    public IReadOnlyList<string> Collections { get; init; }
+    public IReadOnlyList<string>? Collections { get; init; }
 }

@@ -158,7 +158,7 @@ public sealed class SyncEngine
         var all = reader.ReadAllUuids();
         var gone = live.Keys.Where(u => !all.Contains(u)).ToList();
 
-        var batches = changes.Photos.Select(p => (Upsert: p, Delete: (string?)null))
+        var batches = changes.Photos.Select(p => (Upsert: (PhotoRecord?)p, Delete: (string?)null))
             .Concat(gone.Select(u => (Upsert: (PhotoRecord?)null, Delete: (string?)u)))
             .Chunk(Math.Max(1, Options.BatchSize))
             .Select(chunk => new MetadataChangeSet
