@@ -30,7 +30,7 @@ public sealed partial class FolderBackupEngine
 
         var known = _state.FolderFiles(root);
         var seen = new HashSet<string>(PathUtil.Comparer);
-        var changed = new List<(string Rel, FileInfo Info)>();
+        var changed = new List<(string Rel, FileInfo? Stale)>();
         long bytes = 0;
         var now = DateTime.UtcNow;
         foreach (var path in Directory.EnumerateFiles(root, "*", new EnumerationOptions
@@ -42,9 +42,10 @@ public sealed partial class FolderBackupEngine
             var info = new FileInfo(path);
             seen.Add(rel);
             bytes += info.Length;
-            if (known.GetValueOrDefault(rel) is not { Done: true } k || k.Size != info.Length || k.MTime != info.LastWriteTimeUtc.Ticks
-                || (ignoreChangeMonitor && now - info.LastWriteTimeUtc < WriteTimeResolution))
-                changed.Add((rel, info));
+            var stale = known.GetValueOrDefault(rel) is not { } k || k.Size != info.Length || k.MTime != info.LastWriteTimeUtc.Ticks
+                || (ignoreChangeMonitor && now - info.LastWriteTimeUtc < WriteTimeResolution);
+            // a file the service doesn't have yet is reported again; its hash is kept until the file changes
+            if (stale || !known[rel].Done) changed.Add((rel, stale ? info : null));
         }
         var gone = known.Keys.Where(rel => !seen.Contains(rel)).ToList();
 
@@ -52,18 +53,19 @@ public sealed partial class FolderBackupEngine
         long uploadedBytes = 0;
         foreach (var batch in changed.Chunk(Math.Max(1, _opt.ReportBatchSize)))
         {
-            var reports = new List<(FileReport Report, FileInfo Info)>();
-            foreach (var (rel, info) in batch)
+            var reports = new List<(FileReport Report, FileInfo Info, bool Hashed)>();
+            foreach (var (rel, stale) in batch)
             {
+                var info = stale ?? new FileInfo(Path.Combine(root, rel));
                 try
                 {
-                    var sha = await FileUploader.HashFileAsync(info.FullName, ct);
+                    var sha = stale is null ? known[rel].Sha256 : await FileUploader.HashFileAsync(info.FullName, ct);
                     if (known.GetValueOrDefault(rel) is { } k && k.Sha256 == sha && k.Done)
                     {
                         _state.SaveFolderFile(root, k with { Size = info.Length, MTime = info.LastWriteTimeUtc.Ticks });
                         continue;   // touched, not changed
                     }
-                    reports.Add((new FileReport(rel, info.Length, info.LastWriteTimeUtc, sha), info));
+                    reports.Add((new FileReport(rel, info.Length, info.LastWriteTimeUtc, sha), info, stale is not null));
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
@@ -73,9 +75,10 @@ public sealed partial class FolderBackupEngine
             if (reports.Count == 0) continue;
             var results = (await _api.ReportFilesAsync(sourceId, reports.Select(r => r.Report).ToList(), ct))
                 .ToDictionary(r => r.RelPath, r => r.Status, PathUtil.Comparer);
-            foreach (var (report, info) in reports)
+            foreach (var (report, info, hashed) in reports)
             {
-                if (known.ContainsKey(report.RelPath)) modified++; else added++;
+                if (!known.ContainsKey(report.RelPath)) added++;
+                else if (hashed) modified++;
                 var status = results.GetValueOrDefault(report.RelPath, FileReportStatus.Wait);
                 var done = Accepted(new FileReportResult(report.RelPath, status));
                 if (done) recorded++;
