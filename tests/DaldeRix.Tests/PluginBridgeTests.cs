@@ -59,7 +59,7 @@ public class PluginBridgeTests
 
         var held = service.State.Catalogs.Values.Single().Renditions;
         await TestAgent.Until(() => held.ContainsKey("AAAA-1") && held["AAAA-1"].Source == RenditionSource.PluginExport);
-        Assert.False(File.Exists(inside));
+        await TestAgent.Until(() => !File.Exists(inside));   // only needed until it is sent
         Assert.True(File.Exists(outside));
         Assert.NotEqual(RenditionSource.PluginExport, held.GetValueOrDefault("BBBB-2")?.Source);
 
