@@ -2,6 +2,7 @@ using com.dalderix.Agent.Core;
 using com.dalderix.Catalog;
 using com.dalderix.Core;
 using DaldeRix.Server;
+using Microsoft.Data.Sqlite;
 
 namespace DaldeRix.Tests;
 
@@ -100,6 +101,26 @@ public class CatalogSyncTests
         Assert.Equal("Waiting for Lightroom to close", TrayText.Headline(agent.Agent.Status));
         Assert.Empty(service.State.Catalogs);
         await Assert.ThrowsAsync<CatalogInUseException>(() => agent.Engine.SyncOnceAsync(cat.Path));
+    }
+
+    [Fact]
+    public void A_catalog_held_under_its_database_lock_is_seen_as_locked()
+    {
+        using var dir = new TempDir();
+        var (cat, _, _) = Catalog(dir);
+        var detector = new LightroomLockDetector();
+        Assert.False(detector.Check(cat.Path).CatalogLocked);
+
+        using var lightroom = new SqliteConnection($"Data Source={cat.Path};Pooling=false");
+        lightroom.Open();
+        using var hold = lightroom.CreateCommand();
+        hold.CommandText = "BEGIN EXCLUSIVE";
+        hold.ExecuteNonQuery();
+
+        var state = detector.Check(cat.Path);
+        Assert.True(state.CatalogLocked);
+        Assert.False(state.ProbeIsUnreliable());
+        Assert.Empty(state.OpenHandles);   // this process's own handle is not Lightroom's
     }
 
     [Fact]
