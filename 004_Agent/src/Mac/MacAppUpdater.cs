@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace com.dalderix.Agent.Core;
@@ -44,9 +43,7 @@ public sealed class MacAppUpdater(HttpClient http, Uri feedUrl)
         await using (var file = File.Create(zip))
             await body.CopyToAsync(file);
 
-        string sha;
-        await using (var read = File.OpenRead(zip))
-            sha = Convert.ToHexStringLower(await SHA256.HashDataAsync(read));
+        var sha = await FileUploader.HashFileAsync(zip, CancellationToken.None);
         if (!sha.Equals(feed.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
         {
             Directory.Delete(folder, true);

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using com.dalderix.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -107,10 +106,6 @@ public sealed class FullRestore(DaldeRixApiClient api, ILogger<FullRestore>? log
     }
 
     /// <summary>The file already there is the one backed up.</summary>
-    private static async Task<bool> SameAsync(string path, long size, string sha256, CancellationToken ct)
-    {
-        if (new FileInfo(path).Length != size) return false;
-        await using var fs = PathUtil.OpenShared(path, 64 * 1024, FileOptions.SequentialScan);
-        return Convert.ToHexStringLower(await SHA256.HashDataAsync(fs, ct)) == sha256;
-    }
+    private static async Task<bool> SameAsync(string path, long size, string sha256, CancellationToken ct) =>
+        new FileInfo(path).Length == size && await FileUploader.HashFileAsync(path, ct) == sha256;
 }

@@ -83,24 +83,18 @@ public sealed class AgentStateStore : IDisposable
     /// </summary>
     public void Enqueue(CatalogSyncState state, IReadOnlyList<MetadataChangeSet> batches, IReadOnlyDictionary<string, string?> livePhotos)
     {
-        using (_lock.EnterScope())
+        InTransaction(() =>
         {
-            using var tx = _tx = _db.BeginTransaction();
-            try
-            {
-                foreach (var set in batches)
-                    Execute("INSERT INTO outbox (batch_id, catalog, change_set, cursor_after) VALUES ($id, $catalog, $set, $cursor)",
-                        ("$id", set.BatchId.ToString()), ("$catalog", state.CatalogPath),
-                        ("$set", JsonSerializer.Serialize(set, DaldeRixApiClient.JsonOptions)), ("$cursor", state.Cursor));
-                SaveCatalogState(state);
-                Execute("DELETE FROM photos WHERE catalog = $catalog", ("$catalog", state.CatalogPath));
-                foreach (var (uuid, fingerprint) in livePhotos)
-                    Execute("INSERT INTO photos (catalog, uuid, fingerprint) VALUES ($catalog, $uuid, $fp)",
-                        ("$catalog", state.CatalogPath), ("$uuid", uuid), ("$fp", fingerprint));
-                tx.Commit();
-            }
-            finally { _tx = null; }
-        }
+            foreach (var set in batches)
+                Execute("INSERT INTO outbox (batch_id, catalog, change_set, cursor_after) VALUES ($id, $catalog, $set, $cursor)",
+                    ("$id", set.BatchId.ToString()), ("$catalog", state.CatalogPath),
+                    ("$set", JsonSerializer.Serialize(set, DaldeRixApiClient.JsonOptions)), ("$cursor", state.Cursor));
+            SaveCatalogState(state);
+            Execute("DELETE FROM photos WHERE catalog = $catalog", ("$catalog", state.CatalogPath));
+            foreach (var (uuid, fingerprint) in livePhotos)
+                Execute("INSERT INTO photos (catalog, uuid, fingerprint) VALUES ($catalog, $uuid, $fp)",
+                    ("$catalog", state.CatalogPath), ("$uuid", uuid), ("$fp", fingerprint));
+        });
     }
 
     /// <summary>The batches not yet accepted by the service, oldest first.</summary>
@@ -120,35 +114,29 @@ public sealed class AgentStateStore : IDisposable
     /// </summary>
     public void RecordFiles(string catalogPath, IEnumerable<(string Uuid, PhotoFileLocation File, bool IsVideo)> files)
     {
-        using (_lock.EnterScope())
+        InTransaction(() =>
         {
-            using var tx = _tx = _db.BeginTransaction();
-            try
-            {
-                Execute("UPDATE files SET deleted = 1 WHERE catalog = $catalog", ("$catalog", catalogPath));
-                foreach (var (uuid, f, video) in files)
-                {
-                    var info = new FileInfo(f.AbsolutePath);
-                    Execute("""
-                        INSERT INTO files (catalog, uuid, local_path, root_path, rel_path, size, mtime, image_id, touch_time,
-                            orientation, file_format, is_video)
-                        VALUES ($catalog, $uuid, $path, $root, $rel, $size, $mtime, $image, $touch, $orientation, $format, $video)
-                        ON CONFLICT (catalog, uuid) DO UPDATE SET deleted = 0, root_path = $root, rel_path = $rel,
-                            image_id = $image, touch_time = $touch, orientation = $orientation, file_format = $format, is_video = $video,
-                            sha256 = CASE WHEN same THEN sha256 END, upload_id = CASE WHEN same THEN upload_id END,
-                            original_done = CASE WHEN same THEN original_done ELSE 0 END,
-                            manifest_sha = CASE WHEN same THEN manifest_sha END, manifest_status = CASE WHEN same THEN manifest_status END,
-                            error = CASE WHEN same THEN error END, local_path = $path, size = $size, mtime = $mtime
-                        """.Replace("same", "(local_path = $path AND size IS $size AND mtime IS $mtime)"),
-                        ("$catalog", catalogPath), ("$uuid", uuid), ("$path", f.AbsolutePath), ("$root", f.RootPath),
-                        ("$rel", f.RelPath), ("$size", info.Exists ? info.Length : null),
-                        ("$mtime", info.Exists ? info.LastWriteTimeUtc.Ticks : null), ("$image", f.ImageId),
-                        ("$touch", f.TouchTime), ("$orientation", f.Orientation), ("$format", f.FileFormat), ("$video", video));
-                }
-                tx.Commit();
+            Execute("UPDATE files SET deleted = 1 WHERE catalog = $catalog", ("$catalog", catalogPath));
+            foreach (var (uuid, f, video) in files)
+        {
+                var info = new FileInfo(f.AbsolutePath);
+                Execute("""
+                    INSERT INTO files (catalog, uuid, local_path, root_path, rel_path, size, mtime, image_id, touch_time,
+                        orientation, file_format, is_video)
+                    VALUES ($catalog, $uuid, $path, $root, $rel, $size, $mtime, $image, $touch, $orientation, $format, $video)
+                    ON CONFLICT (catalog, uuid) DO UPDATE SET deleted = 0, root_path = $root, rel_path = $rel,
+                        image_id = $image, touch_time = $touch, orientation = $orientation, file_format = $format, is_video = $video,
+                        sha256 = CASE WHEN same THEN sha256 END, upload_id = CASE WHEN same THEN upload_id END,
+                        original_done = CASE WHEN same THEN original_done ELSE 0 END,
+                        manifest_sha = CASE WHEN same THEN manifest_sha END, manifest_status = CASE WHEN same THEN manifest_status END,
+                        error = CASE WHEN same THEN error END, local_path = $path, size = $size, mtime = $mtime
+                    """.Replace("same", "(local_path = $path AND size IS $size AND mtime IS $mtime)"),
+                    ("$catalog", catalogPath), ("$uuid", uuid), ("$path", f.AbsolutePath), ("$root", f.RootPath),
+                    ("$rel", f.RelPath), ("$size", info.Exists ? info.Length : null),
+                    ("$mtime", info.Exists ? info.LastWriteTimeUtc.Ticks : null), ("$image", f.ImageId),
+                    ("$touch", f.TouchTime), ("$orientation", f.Orientation), ("$format", f.FileFormat), ("$video", video));
             }
-            finally { _tx = null; }
-        }
+        });
     }
 
     /// <summary>The folders the catalog's photos live in.</summary>
@@ -278,6 +266,21 @@ public sealed class AgentStateStore : IDisposable
     public void Dispose()
     {
         using (_lock.EnterScope()) _db.Dispose();
+    }
+
+    /// <summary>Runs <paramref name="work"/> as one transaction: all of it is kept, or none.</summary>
+    private void InTransaction(Action work)
+    {
+        using (_lock.EnterScope())
+        {
+            using var tx = _tx = _db.BeginTransaction();
+            try
+            {
+                work();
+                tx.Commit();
+            }
+            finally { _tx = null; }
+        }
     }
 
     private int Execute(string sql, params (string Name, object? Value)[] args)
