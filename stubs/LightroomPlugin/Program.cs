@@ -94,7 +94,8 @@ var background = Task.Run(async () =>
                 foreach (var uuid in pick.GetProperty("uuids").EnumerateArray())
                 {
                     using var cmd = db.CreateCommand();
-                    cmd.CommandText = "UPDATE Adobe_images SET pick = 1 WHERE id_global = $uuid";
+                    cmd.CommandText = "UPDATE Adobe_images SET pick = 1, touchTime = $now WHERE id_global = $uuid";
+                    cmd.Parameters.AddWithValue("$now", LrTime.FromDateTimeOffset(DateTimeOffset.UtcNow));
                     cmd.Parameters.AddWithValue("$uuid", uuid.GetString());
                     if (cmd.ExecuteNonQuery() == 0) missing++;
                 }

@@ -79,8 +79,13 @@ public sealed class MacAppTests : IDisposable
     {
         var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        using (var entry = new StreamWriter(archive.CreateEntry("DaldeRix.app/Contents/Info.plist").Open()))
-            entry.Write("1.3");
+        {
+            using (var entry = new StreamWriter(archive.CreateEntry("DaldeRix.app/Contents/Info.plist").Open()))
+                entry.Write("1.3");
+            var link = archive.CreateEntry("DaldeRix.app/Contents/Frameworks/Sparkle.framework/Versions/Current");
+            link.ExternalAttributes = unchecked((int)0xA1ED0000);   // a symbolic link, as the Mac zips one
+            using (var target = new StreamWriter(link.Open())) target.Write("B");
+        }
         var sha = Convert.ToHexStringLower(SHA256.HashData(zip.ToArray()));
         var files = new Dictionary<string, byte[]>
         {
@@ -114,6 +119,7 @@ public sealed class MacAppTests : IDisposable
 
             var app = await updater.DownloadAndVerifyAsync(feed!);
             Assert.Equal("1.3", File.ReadAllText(Path.Combine(app, "Contents", "Info.plist")));
+            Assert.Equal("B", new FileInfo(Path.Combine(app, "Contents/Frameworks/Sparkle.framework/Versions/Current")).LinkTarget);
             Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(app))!, true);
             await Assert.ThrowsAsync<InvalidDataException>(() => updater.DownloadAndVerifyAsync(feed! with { Sha256 = new string('0', 64) }));
         }

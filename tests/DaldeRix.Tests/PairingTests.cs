@@ -30,6 +30,20 @@ public class PairingTests
     }
 
     [Fact]
+    public async Task A_restarted_agent_shows_photo_backup_on_as_it_was_left()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        await using (var before = TestAgent.Create(service, dir["data"]))
+            before.Agent.UploadsEnabled = true;
+
+        await using var agent = TestAgent.Create(service, dir["data"]);
+        agent.Agent.Start();
+
+        Assert.True(agent.Agent.Status.UploadsEnabled);
+    }
+
+    [Fact]
     public async Task A_code_that_expires_answers_false()
     {
         await using var service = await TestService.StartAsync("--pairing-seconds", "0");

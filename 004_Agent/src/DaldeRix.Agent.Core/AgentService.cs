@@ -247,11 +247,12 @@ public sealed class AgentService : IAsyncDisposable
         ApplyUploadSetting();
         if (_loop is not null) return;
         _cts = new CancellationTokenSource();
+        var ct = _cts.Token;   // the loops may start after a quick DisposeAsync has taken _cts
         _bridge.Start();
-        Update(s => s with { CatalogPath = CatalogPath });
-        _loop = Task.Run(() => LoopAsync(_cts.Token));
-        _folderLoop = Task.Run(() => FolderLoopAsync(_cts.Token));
-        _galleryLoop = Task.Run(() => GalleryUploadLoopAsync(_cts.Token));
+        Update(s => s with { CatalogPath = CatalogPath, UploadsEnabled = UploadsEnabled });
+        _loop = Task.Run(() => LoopAsync(ct));
+        _folderLoop = Task.Run(() => FolderLoopAsync(ct));
+        _galleryLoop = Task.Run(() => GalleryUploadLoopAsync(ct));
     }
 
     /// <summary>
