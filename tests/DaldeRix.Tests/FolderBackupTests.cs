@@ -39,6 +39,7 @@ public class FolderBackupTests
         var status = agent.Agent.Status.Folders.Single(f => f.Root == folder);
         Assert.Equal((2, true, null), (status.Known, status.Watching, status.Error));
         Assert.Contains("isn't there", agent.Agent.Status.Folders.Single(f => f.Root == gone).Error);
+        agent.Agent.ExtraFolders = [folder];   // after a failure, only a change of settings scans before the retry time
 
         File.WriteAllText(Path.Combine(folder, "a.txt"), "two, longer");
         File.Delete(Path.Combine(folder, "sub", "b.psd"));
@@ -46,34 +47,64 @@ public class FolderBackupTests
         await TestAgent.Until(() => agent.Agent.Status.Folders.Single(f => f.Root == folder) is { Protected: 1, Known: 1 });
     }
 
+    /// <summary>An agent backing up one folder of <paramref name="files"/>, started, once every file is on the service.</summary>
+    static async Task<(TestAgent Agent, string Root, Func<FolderStatus> Status)> BackedUp(TestService service, TempDir dir,
+        params string[] files)
+    {
+        var root = FolderBackupEngine.Norm(dir["Photos"]);
+        foreach (var file in files) Write(Path.Combine(root, file), "photo " + file);
+        var agent = TestAgent.Create(service, dir["data"]);
+        agent.Api.DeviceKey = await service.PairAsync(agent.State);
+        agent.Agent.ExtraFolders = [root];
+        agent.Agent.Start();
+        FolderStatus Status() => agent.Agent.Status.Folders.Single(f => f.Root == root);
+        await TestAgent.Until(() => agent.Agent.Status.Folders.Any(f => f.Root == root && f.Protected == files.Length));
+        return (agent, root, Status);
+    }
+
     [Fact]
-    public async Task A_mass_deletion_pauses_the_folder_and_resuming_with_a_comparison_backs_it_up()
+    public async Task A_mass_deletion_over_several_passes_stays_paused_through_a_forced_pass_until_resumed()
     {
         await using var service = await TestService.StartAsync();
         using var dir = new TempDir();
-        await using var agent = TestAgent.Create(service, dir["data"]);
-        agent.Api.DeviceKey = await service.PairAsync(agent.State);
-        var engine = new FolderBackupEngine(agent.State, agent.Api, new FileUploader(agent.State, agent.Api),
-            new FolderBackupOptions { MassChangeMinFiles = 3 });
-        var root = FolderBackupEngine.Norm(dir["Photos"]);
-        for (var i = 0; i < 4; i++) Write(Path.Combine(root, $"{i}.jpg"), $"photo {i}");
-        Assert.Equal((4, 4), ((await engine.ScanAsync(root)).New, Tree(service, root).Count));
+        var (agent, root, status) = await BackedUp(service, dir, Enumerable.Range(0, 1001).Select(i => $"{i}.jpg").ToArray());
+        await using var _ = agent;
 
-        for (var i = 0; i < 3; i++) File.Delete(Path.Combine(root, $"{i}.jpg"));
-        var paused = await engine.ScanAsync(root);
+        // deleted in two slices with passes of the loop between them: counted whole once the folder is quiet
+        for (var i = 0; i < 1000; i++)
+        {
+            File.Delete(Path.Combine(root, $"{i}.jpg"));
+            if (i == 499) await Task.Delay(500);
+        }
+        await TestAgent.Until(() => status().Paused is not null);
+        Assert.Equal(1001, Tree(service, root).Count);
 
-        Assert.True(paused.Paused);
-        Assert.Equal("3 of its 4 files are gone.", agent.State.GetFolderSource(root).PausedReason);
-        Assert.Equal(4, Tree(service, root).Count);
-        Assert.True((await engine.ScanAsync(root)).Paused);   // and stays so until the person says
+        // a change of settings forces a pass over every folder; that is not the person's confirmation
+        var other = FolderBackupEngine.Norm(dir["Documents"]);
+        Write(Path.Combine(other, "a.txt"), "a");
+        agent.Agent.ExtraFolders = [root, other];
+        await TestAgent.Until(() => agent.Agent.Status.Folders.Any(f => f.Root == other && f.Protected == 1));
+        Assert.NotNull(status().Paused);
+        Assert.Equal(1001, Tree(service, root).Count);
 
-        // what AgentService.ResumeFolderAsync(root, confirmChanges: true) does
-        await engine.ResumeAsync(root);
-        var resumed = await engine.ScanAsync(root, forceFull: true);
+        await agent.Agent.ResumeFolderAsync(root, confirmChanges: true);
+        Assert.Null(status().Paused);
+        Assert.Equal(["1000.jpg"], Tree(service, root).Keys);
+    }
 
-        Assert.Equal((false, 3), (resumed.Paused, resumed.Deleted));
-        Assert.Null(agent.State.GetFolderSource(root).PausedReason);
-        Assert.Equal(["3.jpg"], Tree(service, root).Keys);
+    [Fact]
+    public async Task Turning_videos_off_skips_backed_up_videos_rather_than_deleting_them()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var (agent, root, status) = await BackedUp(service, dir, "a.jpg", "clip.mov");
+        await using var _ = agent;
+        var scanned = status().LastFullScan;
+
+        agent.Agent.ExcludeVideos = true;
+
+        await TestAgent.Until(() => status().LastFullScan > scanned);
+        Assert.Equal(["a.jpg", "clip.mov"], Tree(service, root).Keys.Order());
     }
 
     [Fact]

@@ -89,6 +89,7 @@ public sealed class TestAgent : IAsyncDisposable
         options?.Invoke(o);
         var engine = new SyncEngine(state, api, new StateStoreKeyStore(state), detector, o);
         var bridge = new PluginBridge { Port = 0 };
+        AgentService.WatchDebounce = TimeSpan.FromSeconds(1);   // a watched folder is scanned a second after its changes settle
         return new TestAgent
         {
             State = state, Api = api, Engine = engine, Bridge = bridge,

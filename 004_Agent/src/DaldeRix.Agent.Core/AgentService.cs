@@ -179,13 +179,15 @@ public sealed class AgentService : IAsyncDisposable
     public async Task ResumeFolderAsync(string root, bool confirmChanges, CancellationToken ct = default)
     {
         await _folders.ResumeAsync(root, ct);
-        if (confirmChanges) await _folders.ScanAsync(root, forceFull: true, ct: ct);
+        if (confirmChanges) await _folders.ScanAsync(root, confirmMassChange: true, forceFull: true, ct: ct);
         Update(s => s with { Folders = FolderStatuses() });
     }
 
     async Task RunFolderBackupsAsync(bool force, CancellationToken ct)
     {
+        if (!force && DateTimeOffset.UtcNow < _nextFolderAttempt) return;
         var responding = _watcher.RecentlyChanged(TimeSpan.FromSeconds(2));
+        var ready = _watcher.TakeReady().ToHashSet(PathUtil.Comparer);
 
         var errors = new Dictionary<string, string>();
         var roots = BackupFolders();
@@ -196,6 +198,11 @@ public sealed class AgentService : IAsyncDisposable
             try
             {
                 if (!answering.Contains(root)) throw new IOException($"{root} isn't there, or its disk doesn't answer");
+                // a watched root waits for its burst of changes to settle, so a deletion is counted whole;
+                // the tick covers an unwatched one, and every root gets a full scan now and then
+                if (!force && _watcher.IsWatching(root) && !ready.Contains(root)
+                    && DateTimeOffset.UtcNow - _state.GetFolderSource(root).LastFullScan < FullScanInterval) continue;
+                if (BeforeFolderScan is { } before) await before(root, ct);
                 var pausedFirst = _state.GetFolderSource(root).PausedReason;
                 var r = await _folders.ScanAsync(root, forceFull: force,
                     ignoreChangeMonitor: responding.Contains(root), ct: ct);

@@ -10,9 +10,9 @@ public sealed partial class FolderBackupEngine
 
     /// <summary>
     /// Walks the folder and brings the service up to date: new and changed files are hashed and reported (the
-    /// bytes the service lacks are sent), files gone are reported deleted. A paused folder waits for the
-    /// person, unless this is a full scan, which is never paused. A scan that would delete a large share of the
-    /// folder pauses it instead, unless confirmed. A folder that is not there is an error, never deletions.
+    /// bytes the service lacks are sent), files gone are reported deleted; an excluded file is skipped, not gone.
+    /// A paused folder waits for the person's confirmation, full scan or not. A scan that would delete a large
+    /// share of the folder pauses it instead, unless confirmed. A folder that is not there is an error, never deletions.
     /// With <paramref name="ignoreChangeMonitor"/> (changes seen just now), files written within the time
     /// stamps' resolution are hashed even when their size and write time look the same.
     /// </summary>
@@ -20,7 +20,7 @@ public sealed partial class FolderBackupEngine
         bool ignoreChangeMonitor, CancellationToken ct)
     {
         if (!Directory.Exists(root)) throw new IOException($"{root} isn't there; is its disk connected?");
-        var confirmed = confirmMassChange || forceFull;
+        var confirmed = confirmMassChange;
         var source = _state.GetFolderSource(root);
         if (source.PausedReason is not null && !confirmed) return new FolderScanReport(root, 0, 0, 0, 0, 0, 0, 0, 0, true, null);
 
@@ -47,7 +47,7 @@ public sealed partial class FolderBackupEngine
             // a file the service doesn't have yet is reported again; its hash is kept until the file changes
             if (stale || !known[rel].Done) changed.Add((rel, stale ? info : null));
         }
-        var gone = known.Keys.Where(rel => !seen.Contains(rel)).ToList();
+        var gone = known.Keys.Where(rel => !seen.Contains(rel) && !IsExcluded(rel)).ToList();
 
         int added = 0, modified = 0, uploaded = 0, recorded = 0;
         long uploadedBytes = 0;
