@@ -200,10 +200,11 @@ public sealed class AgentService : IAsyncDisposable
                 if (!answering.Contains(root)) throw new IOException($"{root} isn't there, or its disk doesn't answer");
                 // a watched root waits for its burst of changes to settle, so a deletion is counted whole;
                 // the tick covers an unwatched one, and every root gets a full scan now and then
+                var source = _state.GetFolderSource(root);
                 if (!force && _watcher.IsWatching(root) && !ready.Contains(root)
-                    && DateTimeOffset.UtcNow - _state.GetFolderSource(root).LastFullScan < FullScanInterval) continue;
+                    && DateTimeOffset.UtcNow - source.LastFullScan < FullScanInterval) continue;
                 if (BeforeFolderScan is { } before) await before(root, ct);
-                var pausedFirst = _state.GetFolderSource(root).PausedReason;
+                var pausedFirst = source.PausedReason;
                 var r = await _folders.ScanAsync(root, forceFull: force,
                     ignoreChangeMonitor: responding.Contains(root), ct: ct);
                 // if the pause lifted (a full scan is never paused), say what got picked up

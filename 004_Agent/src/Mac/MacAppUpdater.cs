@@ -51,10 +51,11 @@ public sealed class MacAppUpdater(HttpClient http, Uri feedUrl)
         }
 
         var unpacked = Path.Combine(folder, "app");
-        ZipFile.ExtractToDirectory(zip, unpacked);
-        // a Mac app's frameworks hold symbolic links, which the zip keeps as entries of that Unix mode whose
-        // bytes are the target; unpacked as files, they break the app's signature
         using (var archive = ZipFile.OpenRead(zip))
+        {
+            archive.ExtractToDirectory(unpacked);
+            // a Mac app's frameworks hold symbolic links, which the zip keeps as entries of that Unix mode whose
+            // bytes are the target; unpacked as files, they break the app's signature
             foreach (var link in archive.Entries.Where(e => (e.ExternalAttributes >> 16 & 0xF000) == 0xA000))
             {
                 var path = Path.Combine(unpacked, link.FullName);
@@ -62,6 +63,7 @@ public sealed class MacAppUpdater(HttpClient http, Uri feedUrl)
                 File.Delete(path);
                 File.CreateSymbolicLink(path, target);
             }
+        }
         File.Delete(zip);
         return Directory.GetDirectories(unpacked, "*.app").FirstOrDefault()
             ?? throw new InvalidDataException($"The download of version {feed.Version} holds no app");
