@@ -39,12 +39,27 @@ public class FolderBackupTests
         var status = agent.Agent.Status.Folders.Single(f => f.Root == folder);
         Assert.Equal((2, true, null), (status.Known, status.Watching, status.Error));
         Assert.Contains("isn't there", agent.Agent.Status.Folders.Single(f => f.Root == gone).Error);
-        agent.Agent.ExtraFolders = [folder];   // after a failure, only a change of settings scans before the retry time
 
         File.WriteAllText(Path.Combine(folder, "a.txt"), "two, longer");
         File.Delete(Path.Combine(folder, "sub", "b.psd"));
         await TestAgent.Until(() => Tree(service, folder) is { Count: 1 } t && t.GetValueOrDefault("a.txt")?.Length == 11);
         await TestAgent.Until(() => agent.Agent.Status.Folders.Single(f => f.Root == folder) is { Protected: 1, Known: 1 });
+        Assert.Contains("isn't there", agent.Agent.Status.Folders.Single(f => f.Root == gone).Error);
+    }
+
+    [Fact]
+    public async Task Changes_made_while_the_agent_was_off_are_backed_up_when_it_starts_again()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var (before, root, _) = await BackedUp(service, dir, "a.jpg", "b.jpg");
+        await before.DisposeAsync();
+        File.Delete(Path.Combine(root, "a.jpg"));
+        Write(Path.Combine(root, "c.jpg"), "new");
+
+        await using var agent = TestAgent.Create(service, dir["data"]);
+        agent.Agent.Start();
+        await TestAgent.Until(() => Tree(service, root).Keys.Order().SequenceEqual(["b.jpg", "c.jpg"]));
     }
 
     /// <summary>An agent backing up one folder of <paramref name="files"/>, started, once every file is on the service.</summary>

@@ -185,7 +185,10 @@ public sealed class AgentService : IAsyncDisposable
 
     async Task RunFolderBackupsAsync(bool force, CancellationToken ct)
     {
-        if (!force && DateTimeOffset.UtcNow < _nextFolderAttempt) return;
+        // while the retry wait lasts, only the roots that failed wait; they keep their errors
+        var waiting = !force && DateTimeOffset.UtcNow < _nextFolderAttempt
+            ? Status.Folders.Where(f => f.Error != null).ToDictionary(f => f.Root, f => f.Error!, PathUtil.Comparer)
+            : [];
         var responding = _watcher.RecentlyChanged(TimeSpan.FromSeconds(2));
         var ready = _watcher.TakeReady().ToHashSet(PathUtil.Comparer);
 
@@ -193,15 +196,19 @@ public sealed class AgentService : IAsyncDisposable
         var roots = BackupFolders();
         // every volume is asked at once, so one that has gone dead costs one timeout, not one per folder
         var answering = await Probe.RespondingAsync(roots, ct);
-        _watcher.Watch(roots, answering);
+        var watchedBefore = roots.Where(_watcher.IsWatching).ToHashSet(PathUtil.Comparer);
+        // a root held back gets its watcher on the pass that tries it, so that pass scans it
+        _watcher.Watch(roots, answering.Where(r => !waiting.ContainsKey(r)).ToHashSet(PathUtil.Comparer));
         foreach (var root in roots)
             try
             {
+                if (waiting.TryGetValue(root, out var held)) { errors[root] = held; continue; }
                 if (!answering.Contains(root)) throw new IOException($"{root} isn't there, or its disk doesn't answer");
                 // a watched root waits for its burst of changes to settle, so a deletion is counted whole;
-                // the tick covers an unwatched one, and every root gets a full scan now and then
+                // the tick covers an unwatched one (and one whose watcher starts now, which saw nothing
+                // of what changed before), and every root gets a full scan now and then
                 var source = _state.GetFolderSource(root);
-                if (!force && _watcher.IsWatching(root) && !ready.Contains(root)
+                if (!force && watchedBefore.Contains(root) && !ready.Contains(root)
                     && DateTimeOffset.UtcNow - source.LastFullScan < FullScanInterval) continue;
                 if (BeforeFolderScan is { } before) await before(root, ct);
                 var pausedFirst = source.PausedReason;
@@ -232,6 +239,7 @@ public sealed class AgentService : IAsyncDisposable
         // an external drive that is not attached) must not starve the rest: retry a few times,
         // with a growing delay.
         if (errors.Count == 0) { _folderFailures = 0; _nextFolderAttempt = default; return; }
+        if (errors.Keys.All(waiting.ContainsKey)) return;   // only roots that waited: no new try failed
         _folderFailures++;
         if (_folderFailures >= 4) { _nextFolderAttempt = default; return; }
         _nextFolderAttempt = DateTimeOffset.UtcNow + TimeSpan.FromMinutes(_folderFailures * 10);
