@@ -62,6 +62,22 @@ public class FolderBackupTests
         await TestAgent.Until(() => Tree(service, root).Keys.Order().SequenceEqual(["b.jpg", "c.jpg"]));
     }
 
+    [Fact]
+    public async Task A_file_whose_upload_failed_is_sent_on_a_later_pass_without_another_change()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var (agent, root, status) = await BackedUp(service, dir, "a.jpg");
+        await using var _ = agent;
+        var uploads = 0;
+        service.Fail = r => r.RequestUri!.AbsolutePath.EndsWith("/objects/uploads") && Interlocked.Increment(ref uploads) == 1;
+        Write(Path.Combine(root, "b.jpg"), "new");
+
+        await TestAgent.Until(() => Tree(service, root).ContainsKey("b.jpg"));
+        Assert.True(uploads > 1);
+        await TestAgent.Until(() => status() is { Protected: 2, Known: 2, Error: null });
+    }
+
     /// <summary>An agent backing up one folder of <paramref name="files"/>, started, once every file is on the service.</summary>
     static async Task<(TestAgent Agent, string Root, Func<FolderStatus> Status)> BackedUp(TestService service, TempDir dir,
         params string[] files)

@@ -191,6 +191,9 @@ public sealed class AgentService : IAsyncDisposable
             : [];
         var responding = _watcher.RecentlyChanged(TimeSpan.FromSeconds(2));
         var ready = _watcher.TakeReady().ToHashSet(PathUtil.Comparer);
+        // a root left unclean (an error, or files not yet on the service) is due each pass, as an unwatched one is
+        var unclean = Status.Folders.Where(f => f.Error != null || f.Protected < f.Known)
+            .Select(f => f.Root).ToHashSet(PathUtil.Comparer);
 
         var errors = new Dictionary<string, string>();
         var roots = BackupFolders();
@@ -208,7 +211,7 @@ public sealed class AgentService : IAsyncDisposable
                 // the tick covers an unwatched one (and one whose watcher starts now, which saw nothing
                 // of what changed before), and every root gets a full scan now and then
                 var source = _state.GetFolderSource(root);
-                if (!force && watchedBefore.Contains(root) && !ready.Contains(root)
+                if (!force && watchedBefore.Contains(root) && !ready.Contains(root) && !unclean.Contains(root)
                     && DateTimeOffset.UtcNow - source.LastFullScan < FullScanInterval) continue;
                 if (BeforeFolderScan is { } before) await before(root, ct);
                 var pausedFirst = source.PausedReason;
