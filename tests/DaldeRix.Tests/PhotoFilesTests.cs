@@ -93,6 +93,28 @@ public class PhotoFilesTests
     }
 
     [Fact]
+    public async Task A_photo_file_gone_since_the_catalog_was_read_does_not_keep_the_manifest_asking()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var cat = TestCatalog.Create(dir["Lightroom"], "Test.lrcat", dir["Photos"]);
+        cat.AddPhoto("GONE-1", "gone.jpg", touchTime: 10, bytes: Jpeg(40, 30, SKColors.Blue));
+        cat.AddPhoto("HERE-2", "here.jpg", touchTime: 20, bytes: Jpeg(40, 30, SKColors.Red));
+        await using var agent = await TestAgent.PairedAsync(service, dir["data"], cat.Path, o => o.ManifestBudget = TimeSpan.FromSeconds(5));
+        agent.Agent.UploadsEnabled = false;
+        await agent.Agent.SyncNowAsync();
+        File.Delete(Path.Combine(dir["Photos"], "gone.jpg"));
+        var manifests = 0;
+        service.Fail = r => r.RequestUri!.AbsolutePath.EndsWith("/manifest") && ++manifests < 0;
+
+        agent.Agent.UploadsEnabled = true;
+        var report = await agent.Agent.SyncNowAsync();
+
+        Assert.Equal(1, report.Files.Uploaded);
+        Assert.InRange(manifests, 1, 2);
+    }
+
+    [Fact]
     public async Task A_big_enough_preview_in_Lightrooms_cache_is_used_instead_of_decoding()
     {
         await using var service = await TestService.StartAsync();

@@ -255,8 +255,8 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
     }
 
     /// <summary>
-    /// Probe → hash → send rounds until the work runs out or the budget passes. Rounds stop early
-    /// when a round holds only already-known hashes; an all-new round keeps going.
+    /// Probe → hash → send rounds until the work runs out or the budget passes. Rounds stop once a
+    /// round holds an already-known hash (the new ones ran out there); an all-new round keeps going.
     /// Returns per-status counts, or null when the worker predates /files/manifest.
     /// </summary>
     public async Task<Dictionary<ManifestStatus, int>?> SendManifestRoundsAsync(
@@ -274,7 +274,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
             var counts = await SendManifestAsync(catalogPath, catalogId, roundFiles, ct);
             if (counts == null) return null; // old worker: per-file fallback for the whole scan
             foreach (var (status, n) in counts) total[status] = total.GetValueOrDefault(status) + n;
-            if (!anyNew || counts.Values.Sum() == 0) break;
+            if (roundFiles.Any(h => h.Sha256 != null && h.ManifestSha == h.Sha256) || counts.Values.Sum() == 0) break;
             if (started.Elapsed >= ManifestBudget) break; // bounded scan; the next tick continues
         }
         return total;
