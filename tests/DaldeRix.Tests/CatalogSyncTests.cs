@@ -124,6 +124,23 @@ public class CatalogSyncTests
     }
 
     [Fact]
+    public async Task A_catalog_read_while_uploads_were_off_is_backed_up_once_they_are_on()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var (cat, _, _) = Catalog(dir);
+        await using var agent = await TestAgent.PairedAsync(service, dir["data"], cat.Path);
+        agent.Agent.UploadsEnabled = false;
+        await agent.Agent.SyncNowAsync();
+
+        agent.Agent.UploadsEnabled = true;
+        var on = await agent.Agent.SyncNowAsync();
+
+        Assert.True(on.CatalogBackup.Uploaded);
+        Assert.Single(Held(service).Backups);
+    }
+
+    [Fact]
     public async Task A_changed_catalog_is_backed_up_again_only_after_the_interval()
     {
         await using var service = await TestService.StartAsync();

@@ -34,9 +34,9 @@ public sealed class CatalogBackupUploader(AgentStateStore state, DaldeRixApiClie
     DateTimeOffset? LastPreparedAt(string catalogPath) =>
         DateTimeOffset.TryParse(state.GetSetting(AtKey(catalogPath)), out var at) ? at : null;
 
-    /// <summary>Is a catalog that changed waiting for <see cref="MinInterval"/> to pass?</summary>
+    /// <summary>Is a catalog never copied yet, or one that changed and has waited <see cref="MinInterval"/>, due a copy?</summary>
     public bool IsDue(string catalogPath) =>
-        state.GetSetting(DueKey(catalogPath)) != null
+        (state.GetSetting(DueKey(catalogPath)) != null || LastPreparedAt(catalogPath) is null)
         && Now() - LastPreparedAt(catalogPath) is var waited
         && (waited is not { } w || w >= MinInterval);
 
