@@ -115,6 +115,23 @@ public class PhotoFilesTests
     }
 
     [Fact]
+    public void A_flipped_and_turned_photo_is_rendered_the_way_Lightroom_shows_it()
+    {
+        using var dir = new TempDir();
+        using var bitmap = new SKBitmap(40, 20);
+        bitmap.Erase(SKColors.White);
+        using (var canvas = new SKCanvas(bitmap)) canvas.DrawRect(20, 0, 20, 10, new SKPaint { Color = SKColors.Blue });
+        var file = dir["top-right.png"];
+        using (var image = SKImage.FromBitmap(bitmap)) File.WriteAllBytes(file, image.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+
+        // "AD": the top-left corner stays, the top-right one goes to the bottom left (a transpose)
+        using var made = SKBitmap.Decode(RenditionMaker.Make(file, "PNG", "AD"));
+
+        Assert.Equal((20, 40), (made.Width, made.Height));
+        Assert.True(made.GetPixel(5, 35).Blue > 200 && made.GetPixel(5, 35).Red < 60, made.GetPixel(5, 35).ToString());
+    }
+
+    [Fact]
     public async Task A_big_enough_preview_in_Lightrooms_cache_is_used_instead_of_decoding()
     {
         await using var service = await TestService.StartAsync();

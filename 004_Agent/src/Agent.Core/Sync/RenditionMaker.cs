@@ -21,8 +21,8 @@ public static class RenditionMaker
         "BC" => SKEncodedOrigin.RightTop,
         "BA" => SKEncodedOrigin.TopRight,
         "DC" => SKEncodedOrigin.BottomLeft,
-        "AD" => SKEncodedOrigin.RightBottom,
-        "CB" => SKEncodedOrigin.LeftTop,
+        "AD" => SKEncodedOrigin.LeftTop,
+        "CB" => SKEncodedOrigin.RightBottom,
         _ => null,                               // "Custom" or unset → trust embedded/file EXIF
     };
 
