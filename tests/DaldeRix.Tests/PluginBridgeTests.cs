@@ -68,6 +68,27 @@ public class PluginBridgeTests
     }
 
     [Fact]
+    public async Task A_gallery_export_the_full_queue_cannot_take_is_deleted()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        await using var agent = TestAgent.Create(service, dir["data"]);
+        agent.Bridge.Start();   // the plug-in is heard, and nothing takes the exports off the queue meanwhile
+        var renditions = Directory.CreateDirectory(dir["Lightroom/" + RenditionMessage.FolderName]).FullName;
+        using var plugin = await Plugin.ConnectAsync(agent);
+        await plugin.SendAsync(new HelloMessage(dir["Test.lrcat"], "14.1", "1.0", renditions));
+
+        var exports = Enumerable.Range(0, 65).Select(i => Path.Combine(renditions, $"P-{i}-gallery.jpg")).ToList();
+        for (var i = 0; i < exports.Count; i++)
+        {
+            File.WriteAllBytes(exports[i], [1, 2, 3]);
+            await plugin.SendAsync(new GalleryExportMessage($"P-{i}", 100, exports[i], "poster"));
+        }
+        await TestAgent.Until(() => !File.Exists(exports[^1]), 10);   // the one past the queue's 64 is shed
+        Assert.All(exports[..^1], f => Assert.True(File.Exists(f)));
+    }
+
+    [Fact]
     public async Task Galleries_ask_the_plugin_for_exports_and_a_visitors_picks_go_to_Lightroom_and_back()
     {
         await using var service = await TestService.StartAsync();

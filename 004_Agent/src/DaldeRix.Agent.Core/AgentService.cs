@@ -67,7 +67,7 @@ public sealed class AgentService : IAsyncDisposable
     // agent does the reading, hashing and network work where it can be cancelled.
     private readonly Channel<(GalleryExportMessage Ge, string File)> _galleryUploads =
         Channel.CreateBounded<(GalleryExportMessage, string)>(new BoundedChannelOptions(64)
-            { FullMode = BoundedChannelFullMode.DropWrite });
+            { FullMode = BoundedChannelFullMode.Wait });
     // when the server's own figure was last fetched, so the two checks that need it (the edit
     // UUID list and the status line) can share a single fetch rather than making two calls
     private DateTimeOffset _serverCheckedAt = DateTimeOffset.MinValue;
@@ -495,7 +495,7 @@ public sealed class AgentService : IAsyncDisposable
                 // gallery-export directory are read, whatever is sent
                 if (ge.ValidatedPath(_bridge.Hello?.RenditionDir) is not { } allowed)
                 { _log.LogWarning("Refusing gallery export file {Path}", ge.Path); return; }
-                // DropWrite: a backlog that outgrows this queue sheds rather than blocking the
+                // TryWrite: a backlog that outgrows this queue sheds rather than blocking the
                 // pipe reader, and the next request re-asks for what was shed
                 if (!_galleryUploads.Writer.TryWrite((ge, allowed)))
                     TryDelete(allowed);
