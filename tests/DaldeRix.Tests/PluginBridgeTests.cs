@@ -68,6 +68,26 @@ public class PluginBridgeTests
     }
 
     [Fact]
+    public async Task A_rendition_from_another_catalog_than_the_one_backed_up_is_not_sent()
+    {
+        await using var service = await TestService.StartAsync();
+        using var dir = new TempDir();
+        var (cat, _, _) = CatalogSyncTests.Catalog(dir);
+        await using var agent = await TestAgent.PairedAsync(service, dir["data"], cat.Path);
+        agent.Agent.Start();
+        var renditions = Directory.CreateDirectory(dir["Lightroom/" + RenditionMessage.FolderName]).FullName;
+        using var plugin = await Plugin.ConnectAsync(agent);
+
+        var other = dir["Other.lrcat"];
+        await plugin.SendAsync(new HelloMessage(other, "14.1", "1.0", renditions));
+        var file = Path.Combine(renditions, "AAAA-1.jpg");
+        File.WriteAllBytes(file, PhotoFilesTests.Jpeg(40, 30, SKColors.Red));
+        await plugin.SendAsync(new RenditionMessage("AAAA-1", 600, file));
+        await TestAgent.Until(() => !File.Exists(file));
+        Assert.DoesNotContain(service.State.Catalogs.Values, c => c.Registration.CatalogPath == other);
+    }
+
+    [Fact]
     public async Task A_gallery_export_the_full_queue_cannot_take_is_deleted()
     {
         await using var service = await TestService.StartAsync();

@@ -290,7 +290,7 @@ public sealed class AgentService : IAsyncDisposable
                 string? catalog;
                 try
                 {
-                    catalog = _bridge.Hello?.CatalogPath ?? CatalogPath;
+                    catalog = ConnectedCatalog();
                     if (catalog is null || !UploadsEnabled) continue;
                     var uploaded = await _engine.UploadGalleryExportAsync(catalog, ge.Uuid, ge.EditTime, file, ge.Size, ge.Duration, ct);
                     _log.LogInformation("Gallery export {Uuid}{Size}: {Result}",
@@ -541,7 +541,7 @@ public sealed class AgentService : IAsyncDisposable
                 { _log.LogWarning("Refusing rendition file {Path}", r.Path); return; }
                 try
                 {
-                    var catalog = _bridge.Hello?.CatalogPath ?? CatalogPath;
+                    var catalog = ConnectedCatalog();
                     if (catalog is not null && UploadsEnabled)
                     {
                         await _engine.UploadPluginRenditionAsync(
