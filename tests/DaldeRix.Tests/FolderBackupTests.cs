@@ -139,6 +139,19 @@ public class FolderBackupTests
     }
 
     [Fact]
+    public void A_folder_taken_off_the_list_is_no_longer_watched()
+    {
+        using var dir = new TempDir();
+        var root = Directory.CreateDirectory(dir["Photos"]).FullName;
+        using var watcher = new FolderWatcher();
+        watcher.Watch([root], new HashSet<string> { root });
+
+        watcher.Watch([], new HashSet<string>());   // as the loop asks: only the folders still listed were probed
+
+        Assert.False(watcher.IsWatching(root));
+    }
+
+    [Fact]
     public async Task A_folder_that_is_not_there_is_an_error_not_deletions()
     {
         await using var service = await TestService.StartAsync();

@@ -29,14 +29,14 @@ public sealed class FolderWatcher : IDisposable
     /// normalization): tear down watchers that aren't wanted, start one for each new root. Roots
     /// that don't exist yet simply never get a watcher — callers tick on a timer anyway, and a
     /// later <c>Watch</c> call sees the root once it appears. When <paramref name="responding"/>
-    /// is given, only roots it contains are torn down or started; the others are left as they
-    /// are.</summary>
+    /// is given, only roots it contains are started; a root no longer wanted is torn down all the
+    /// same.</summary>
     public void Watch(IEnumerable<string> roots, IReadOnlySet<string>? responding = null)
     {
         bool Responds(string r) => responding == null || responding.Contains(r);
         var want = roots.Select(FolderBackupEngine.Norm).ToHashSet(PathUtil.Comparer);
         using var _ = _lock.EnterScope();
-        foreach (var gone in _watchers.Keys.Where(k => !want.Contains(k) && Responds(k)).ToList())
+        foreach (var gone in _watchers.Keys.Where(k => !want.Contains(k)).ToList())
         {
             _watchers[gone].Dispose();
             _watchers.Remove(gone);
