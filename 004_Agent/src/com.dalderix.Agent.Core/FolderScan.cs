@@ -40,6 +40,7 @@ public sealed partial class FolderBackupEngine
             var rel = Path.GetRelativePath(root, path).Replace(Path.DirectorySeparatorChar, '/');
             if (IsExcluded(rel)) continue;
             var info = new FileInfo(path);
+            if (!info.Exists) continue;   // gone since the listing: not seen
             seen.Add(rel);
             bytes += info.Length;
             var stale = known.GetValueOrDefault(rel) is not { } k || k.Size != info.Length || k.MTime != info.LastWriteTimeUtc.Ticks
