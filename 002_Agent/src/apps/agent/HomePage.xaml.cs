@@ -124,8 +124,10 @@ public partial class HomePage : ContentPage
             if (go)
             {
                 // Off the UI thread, so the window doesn't freeze for the
-                // whole backup.
-                await Task.Run(() => agent.ResumeFolderAsync(f.Root, true));
+                // whole backup. A disk that isn't there or a service out of
+                // reach is said, not thrown out of the button.
+                try { await Task.Run(() => agent.ResumeFolderAsync(f.Root, true)); }
+                catch (Exception ex) { await page.DisplayAlertAsync("Couldn't resume this folder", ex.Message, "OK"); }
             }
         }
     }

@@ -245,8 +245,9 @@ public partial class SettingsPage : ContentPage
 
     private async void OnFullResync(object? sender, EventArgs e)
     {
+        // A request that timed out is a failed resync too; the status shows it.
         try { await Task.Run(() => _agent.SyncNowAsync(true)); }
-        catch (Exception ex) when (ex is not OperationCanceledException) { }
+        catch (Exception) { }
     }
 
     private async void OnShowLog(object? sender, EventArgs e)

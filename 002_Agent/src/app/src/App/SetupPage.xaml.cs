@@ -100,10 +100,11 @@ public partial class SetupPage : ContentPage
             else
                 ShowConnectError("That code ran out of time. Show a new one.");
         }
-        catch (OperationCanceledException)
+        // Cancelled here: the page went away. A request that timed out is a failure to say.
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested)
         {
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             _log?.LogWarning(ex, "Pairing failed");
             ShowConnectError("Can't reach DaldeRix. Check your internet connection and try again.");

@@ -131,7 +131,7 @@ public partial class RestorePage : ContentPage
             }
             TargetPanel.IsVisible = _picked.Count > 0;
         }
-        catch (HttpRequestException exception)
+        catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException)
         {
             await DisplayAlertAsync("Can't reach DaldeRix", exception.Message, "OK");
         }
