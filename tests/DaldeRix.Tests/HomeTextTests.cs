@@ -41,6 +41,8 @@ public class HomeTextTests
         Assert.NotNull(view.ActionText);
         // The tray shares the words; photo backup being off is its detail line rather than its headline.
         if (connected) Assert.Contains(headline, TrayText.Tooltip(s));
+        // and what asks the person to act turns the tray icon to attention too
+        if (connected && tone == HomeTone.Attention) Assert.Equal(TrayState.Attention, TrayText.State(s));
     }
 
     [Fact]

@@ -16,13 +16,13 @@ namespace com.dalderix.Agent.Core;
 public static class TrayText
 {
     /// <summary>
-    /// Attention for an error, a missing catalog choice, a full vault or a paused folder; busy while
-    /// syncing; otherwise ok.
+    /// Attention for an error, a missing catalog choice or catalog, a full vault or a paused folder; busy
+    /// while syncing; otherwise ok.
     /// </summary>
     public static TrayState State(AgentStatus s)
     {
-        if (s.Activity == SyncActivity.Error || s.CatalogPath == null || s.Quota is not null
-            || s.Folders.Any(f => f.Paused != null))
+        if (s.Activity == SyncActivity.Error || s.CatalogPath == null || s.Problem == ProblemKind.CatalogMissing
+            || s.Quota is not null || s.Folders.Any(f => f.Paused != null))
             return TrayState.Attention;
         return s.Activity == SyncActivity.Syncing ? TrayState.Busy : TrayState.Ok;
     }
