@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using com.dalderix.Core;
 
@@ -38,6 +39,15 @@ public class SearchQueryTests
     public void Malformed_input_is_dropped_not_thrown(string query, string? expected)
     {
         Assert.Equal(expected, SearchQuery.Parse(query)?.Describe());
+    }
+
+    [Fact]
+    public void Date_is_described_in_iso_form_whatever_the_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // a Buddhist-era calendar by default
+        try { Assert.Equal("date:2019-01-12..2019-01-13", SearchQuery.Parse("jan 12 2019")?.Describe()); }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     [Theory]

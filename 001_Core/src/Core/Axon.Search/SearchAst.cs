@@ -44,5 +44,5 @@ public sealed record SearchPhrase(IReadOnlyList<string> Words) : SearchNode
 /// </summary>
 public sealed record SearchDate(SearchDates.DateRange Range) : SearchNode
 {
-    public override string Describe() => $"date:{Range.From:yyyy-MM-dd}..{Range.To:yyyy-MM-dd}";
+    public override string Describe() => FormattableString.Invariant($"date:{Range.From:yyyy-MM-dd}..{Range.To:yyyy-MM-dd}");
 }
