@@ -1032,7 +1032,7 @@ public sealed class DaldeRixApiClient
         return (await resp.Content.ReadFromJsonAsync<GallerySelections>(JsonOptions, ct))!;
     }
 
-    /// <summary>Poll with the previous page's cursor until <see cref="GalleryPickChangesPage.HasMore"/> is false. </summary>
+    /// <summary>Poll with the previous page's cursor until <see cref="GalleryPickChangesPage.More"/> is false. </summary>
     public async Task<GalleryPickChangesPage> GetGalleryPickChangesAsync(string? since, int? limit = null, CancellationToken ct = default)
     {
         var qs = new List<string>();
