@@ -376,8 +376,8 @@ WHERE ($since IS NULL OR i.touchTime > $since OR i.id_global IN (SELECT value FR
         while (r.Read())
         {
             if (r.IsDBNull(1) || !paths.TryGetValue(r.GetInt64(1), out var path)) continue;
-            long uuid = r.GetInt64(0);
-            if (!dict.TryGetValue(uuid, out var list)) dict[uuid] = list = [];
+            long imageId = r.GetInt64(0);
+            if (!dict.TryGetValue(imageId, out var list)) dict[imageId] = list = [];
             if (!list.Contains(path)) list.Add(path);
         }
         foreach (var list in dict.Values) list.Sort(StringComparer.OrdinalIgnoreCase);
