@@ -11,7 +11,7 @@ using Microsoft.Data.Sqlite;
 
 namespace com.dalderix.Catalog;
 
-// Purely read-only extraction of a snapshot's relational tables into PhotoRecords (spec §3.3).
+// Purely read-only extraction of a snapshot's relational tables into PhotoRecords.
 // One batched pass per shape — a handful of queries, no RPC round-trips.
 public sealed class CatalogReader
 {
@@ -138,7 +138,7 @@ JOIN AgLibraryRootFolder rf ON rf.id_local = fo.rootFolder
                 string.Join('\n', p.Value.Distinct().Order(StringComparer.Ordinal))))).Substring(0, 16));
     }
 
-    // null = diff everything (spec §3.3 B5); otherwise changed rows plus link sets fetched for those uuids only.
+    // null = diff everything; otherwise changed rows plus link sets fetched for those uuids only.
     public CatalogChanges ReadChanges(double? sinceTouchTime, IReadOnlyCollection<string>? alsoInclude = null)
     {
         _include = alsoInclude is { Count: > 0 } ? JsonSerializer.Serialize(alsoInclude) : "[]";
@@ -239,7 +239,7 @@ WHERE ($since IS NULL OR i.touchTime > $since OR i.id_global IN (SELECT value FR
         using var r = cmd.ExecuteReader();
         while (r.Read())
         {
-            // Spec §3.1.3: exposure = 2^-shutterSpeed and FNumber = 2^(aperture/2) — conversions happen here.
+            // exposure = 2^-shutterSpeed and FNumber = 2^(aperture/2) — conversions happen here.
             bool gps = !r.IsDBNull(6) && r.GetDouble(6) != 0;
             map[r.GetInt64(0)] = new ExifInfo
             {
