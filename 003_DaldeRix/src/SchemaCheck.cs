@@ -1,7 +1,7 @@
 namespace com.dalderix.Catalog;
 
 /// <summary>
-/// Outcome of comparing a catalog against what <see cref="LightroomCatalogReader"/> expects.
+/// Outcome of comparing a catalog against what <see cref="CatalogReader"/> expects.
 /// </summary>
 public sealed record SchemaCheckResult(
     bool                    IsCompatible,
