@@ -60,7 +60,7 @@ public sealed class LightroomLockDetector {
       cmd.CommandTimeout = 1;
       cmd.ExecuteScalar();
       return false;
-    } catch (SqliteException e) { return e.SqliteErrorCode is 5 or 6; }   // SQLITE_BUSY, SQLITE_LOCKED
+    } catch (SqliteException e) { return e.SqliteErrorCode is SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED; }
   }
 
   public bool IsLightroomRunning() {
