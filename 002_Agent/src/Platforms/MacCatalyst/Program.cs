@@ -57,7 +57,7 @@ public sealed class MacStatusItem : NSObject, ITrayIcon
 
     private static nint Sel(string name) => ObjCRuntime.Selector.GetHandle(name);
 
-    private static nint Cls(string name) => (nint)ObjCRuntime.Class.GetHandle(name);
+    private static nint Cls(string name) => ObjCRuntime.Class.GetHandle(name);
 
     public MacStatusItem(TrayActions actions)
     {
