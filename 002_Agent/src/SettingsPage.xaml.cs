@@ -187,8 +187,7 @@ public partial class SettingsPage : ContentPage
         var folder = await Pickers.PickFolderAsync();
         if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return;
         if (_agent.ExtraFolders.Contains(folder)) return;
-        var existing = _agent.ExtraFolders;
-        _agent.ExtraFolders = [.. existing, folder];
+        _agent.ExtraFolders = [.. _agent.ExtraFolders, folder];
     }
 
     private async void OnResumeFolders(object? sender, EventArgs e)
