@@ -586,8 +586,8 @@ public sealed class DaldeRixApiClient
         using var req = new HttpRequestMessage(HttpMethod.Post, "api/devices/diagnostics") { Content = content };
         if (!string.IsNullOrWhiteSpace(note)) {
             note = note.Trim();
-            if (note.Length > 1000) {
-                note = note[..1000];
+            if (note.Length > DiagnosticsReceipt.MaxNoteLength) {
+                note = note[..DiagnosticsReceipt.MaxNoteLength];
             }
             req.Headers.Add("X-DaldeRix-Note", Uri.EscapeDataString(note));
         }
