@@ -6,7 +6,7 @@ namespace com.dalderix.Core;
 /// <param name="RawPhotoCount">Photos in the archive – the photographer's full set
 /// (τ_full ≤ τ_raw, SPEC §3.2).</param>
 /// <param name="WaitingForPreview">Raw photos with no visitor-facing preview yet (τ_raw − τ_web),
-/// the N.6 preparing gauge.</param>
+/// the preparing gauge.</param>
 /// <param name="Slug">The link slug (SPEC §6.1) – last lineage segment of `link`; keys the
 /// gallery URL and the per-gallery bundle route, so it must be path-safe (the Router
 /// enforces per-segment `[0-9a-z-]+`).</param>
@@ -78,7 +78,7 @@ namespace com.dalderix.Core;
 /// photographer names — those travel the session listing and the reader in their
 /// session's state; the top level is <b>Bestellen</b>.</param>
 /// <param name="Comments">Per-gallery comments on/off (SPEC §6.4.2). Default on — empty
-/// increments (PR 1) and the owner's own messages (PR 2) need no PIN; a visitor comment
+/// increments and the owner's own messages need no PIN; a visitor comment
 /// and every email on it (recipient's choice) still need one. Off drops every comment
 /// UI and every comment relay.</param>
 /// <param name="PicksToLightroom">Pick-to-Lightroom label on/off (SPEC §6.4.6), default

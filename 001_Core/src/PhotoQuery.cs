@@ -36,7 +36,7 @@ public sealed record PhotoQuery
     public IReadOnlyList<string>? Flash { get; init; }          // flash:fired, flash:no-flash
     public int Page { get; init; } = 1;
     public int PageSize { get; init; } = 50;
-    // Folder scoping (US-02): restrict to a root (and optionally a relative subfolder).
+    // Folder scoping: restrict to a root (and optionally a relative subfolder).
     public string? Root { get; init; }
     /// <summary>Relative folder within <see cref="Root"/>; "" or null = the root itself.</summary>
     public string? Folder { get; init; }
