@@ -130,7 +130,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                         continue;
                     }
                     var accepted = await api.PutRenditionAsync(catalogId, w.Uuid, jpeg, source, touch,
-                        2048.ToString(), ct);
+                        RenditionMaker.LongEdge.ToString(), ct);
                     Quota?.Accepted();
                     state.RecordRendition(catalogPath, w.Uuid, accepted ? source : null, accepted ? touch : null, w.TouchTime);
                     if (accepted) { bytesCached += jpeg.Length; cached++; }
@@ -180,7 +180,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
         double editTime, byte[] jpeg, CancellationToken ct)
     {
         var accepted = await api.PutRenditionAsync(catalogId, uuid, jpeg,
-            RenditionSource.PluginExport, editTime, 2048.ToString(), ct);
+            RenditionSource.PluginExport, editTime, RenditionMaker.LongEdge.ToString(), ct);
         Quota?.Accepted();
         state.RecordRendition(catalogPath, uuid, accepted ? RenditionSource.PluginExport : null, accepted ? editTime : null, editTime);
         return accepted;
