@@ -100,8 +100,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                         w.ManifestStatus == "Upload");
                     if (wantOriginal)
                     {
-                        var before = bytesUploaded;
-                        bytesUploaded = before + await UploadOriginalAsync(catalogPath, catalogId, w, ct);
+                        bytesUploaded += await UploadOriginalAsync(catalogPath, catalogId, w, ct);
                         uploaded++;
                     }
                 }
@@ -112,8 +111,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                 if (renditions && w.NeedsRendition)
                 {
                     // Decode/encode off the calling thread.
-                    var best = await Task.Run(() => BestLocalRendition(w, previews), ct);
-                    var (jpeg, source, touch) = best;
+                    var (jpeg, source, touch) = await Task.Run(() => BestLocalRendition(w, previews), ct);
                     if (jpeg == null)
                     {
                         // Genuinely ungeneratable (undecodable, or the original is gone): park it.
