@@ -284,9 +284,8 @@ public sealed class AgentService : IAsyncDisposable
     {
         try
         {
-            await foreach (var item in _galleryUploads.Reader.ReadAllAsync(ct))
+            await foreach (var (ge, file) in _galleryUploads.Reader.ReadAllAsync(ct))
             {
-                var (ge, file) = item;
                 string? catalog;
                 try
                 {
