@@ -24,9 +24,8 @@ public static class HomeText
     /// Not connected first, then a missing catalog choice, then an error or a missing catalog, paused
     /// folders, photo backup being off, and finally what the agent is doing, which needs no action.
     /// </summary>
-    public static HomeView For(AgentStatus status, bool connected)
+    public static HomeView For(AgentStatus s, bool connected)
     {
-        var s = status;
         if (!connected) return NotConnected;
         if (s.CatalogPath == null)
             return new("Choose a Lightroom catalog", "DaldeRix backs up the catalog you choose and the photos in it.",
