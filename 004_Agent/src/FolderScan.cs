@@ -20,9 +20,8 @@ public sealed partial class FolderBackupEngine
         bool ignoreChangeMonitor, CancellationToken ct)
     {
         if (!Directory.Exists(root)) throw new IOException($"{root} isn't there; is its disk connected?");
-        var confirmed = confirmMassChange;
         var source = _state.GetFolderSource(root);
-        if (source.PausedReason is not null && !confirmed) return new FolderScanReport(root, 0, 0, 0, 0, 0, 0, 0, 0, true, null);
+        if (source.PausedReason is not null && !confirmMassChange) return new FolderScanReport(root, 0, 0, 0, 0, 0, 0, 0, 0, true, null);
 
         var sourceId = source.SourceId ?? (await _api.RegisterSourceAsync(
             new RegisterSourceRequest(root, label ?? Path.GetFileName(root)), ct)).Id;
@@ -104,7 +103,7 @@ public sealed partial class FolderBackupEngine
         }
 
         // Many files gone at once is more often a disk, a sync tool or a mistake than a decision: it waits for the person.
-        var paused = gone.Count > 0 && !confirmed && gone.Count >= _opt.MassChangeMinFiles
+        var paused = gone.Count > 0 && !confirmMassChange && gone.Count >= _opt.MassChangeMinFiles
             && gone.Count >= _opt.MassChangeFraction * known.Count;
         if (paused)
         {
@@ -115,7 +114,7 @@ public sealed partial class FolderBackupEngine
         }
         if (gone.Count > 0)
         {
-            var result = await _api.ReportDeletionsAsync(sourceId, new DeletionsRequest(gone, confirmed), ct);
+            var result = await _api.ReportDeletionsAsync(sourceId, new DeletionsRequest(gone, confirmMassChange), ct);
             if (result.Paused)
             {
                 _state.SaveFolderSource(root, sourceId, paused: true, result.Reason);
