@@ -189,7 +189,7 @@ public sealed class AgentService : IAsyncDisposable
         var waiting = !force && DateTimeOffset.UtcNow < _nextFolderAttempt
             ? Status.Folders.Where(f => f.Error != null).ToDictionary(f => f.Root, f => f.Error!, PathUtil.Comparer)
             : [];
-        var responding = _watcher.RecentlyChanged(TimeSpan.FromSeconds(2));
+        var recentlyChanged = _watcher.RecentlyChanged(TimeSpan.FromSeconds(2));
         var ready = _watcher.TakeReady().ToHashSet(PathUtil.Comparer);
         // a root left unclean (an error, or files not yet on the service) is due each pass, as an unwatched one is
         var unclean = Status.Folders.Where(f => f.Error != null || f.Protected < f.Known)
@@ -216,7 +216,7 @@ public sealed class AgentService : IAsyncDisposable
                 if (BeforeFolderScan is { } before) await before(root, ct);
                 var pausedFirst = source.PausedReason;
                 var r = await _folders.ScanAsync(root, forceFull: force,
-                    ignoreChangeMonitor: responding.Contains(root), ct: ct);
+                    ignoreChangeMonitor: recentlyChanged.Contains(root), ct: ct);
                 // if the pause lifted (a full scan is never paused), say what got picked up
                 // rather than leaving "waiting for you" up while Activity flips to Syncing
                 if (pausedFirst != null && _state.GetFolderSource(root).PausedReason == null)
