@@ -216,7 +216,7 @@ public sealed class AgentService : IAsyncDisposable
                 if (BeforeFolderScan is { } before) await before(root, ct);
                 var pausedFirst = source.PausedReason;
                 var r = await _folders.ScanAsync(root, forceFull: force,
-                    ignoreChangeMonitor: recentlyChanged.Contains(root), ct: ct);
+                    recentlyChanged: recentlyChanged.Contains(root), ct: ct);
                 // if the pause lifted (a full scan is never paused), say what got picked up
                 // rather than leaving "waiting for you" up while Activity flips to Syncing
                 if (pausedFirst != null && _state.GetFolderSource(root).PausedReason == null)

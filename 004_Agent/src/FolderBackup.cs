@@ -87,12 +87,12 @@ public sealed partial class FolderBackupEngine
     public static bool IsSidecar(string relPath) => relPath.EndsWith(".xmp", StringComparison.OrdinalIgnoreCase);
 
     public async Task<FolderScanReport> ScanAsync(string root, string? label = null, bool confirmMassChange = false,
-        bool forceFull = false, bool ignoreChangeMonitor = false, CancellationToken ct = default)
+        bool forceFull = false, bool recentlyChanged = false, CancellationToken ct = default)
     {
         root = Norm(root);
         var gate = _rootGates.GetOrAdd(root, _ => new SemaphoreSlim(1, 1));
         await gate.WaitAsync(ct);
-        try { return await ScanCoreAsync(root, label, confirmMassChange, forceFull, ignoreChangeMonitor, ct); }
+        try { return await ScanCoreAsync(root, label, confirmMassChange, forceFull, recentlyChanged, ct); }
         finally { gate.Release(); }
     }
 

@@ -13,11 +13,11 @@ public sealed partial class FolderBackupEngine
     /// bytes the service lacks are sent), files gone are reported deleted; an excluded file is skipped, not gone.
     /// A paused folder waits for the person's confirmation, full scan or not. A scan that would delete a large
     /// share of the folder pauses it instead, unless confirmed. A folder that is not there is an error, never deletions.
-    /// With <paramref name="ignoreChangeMonitor"/> (changes seen just now), files written within the time
+    /// With <paramref name="recentlyChanged"/> (changes seen just now), files written within the time
     /// stamps' resolution are hashed even when their size and write time look the same.
     /// </summary>
     private async Task<FolderScanReport> ScanCoreAsync(string root, string? label, bool confirmMassChange, bool forceFull,
-        bool ignoreChangeMonitor, CancellationToken ct)
+        bool recentlyChanged, CancellationToken ct)
     {
         if (!Directory.Exists(root)) throw new IOException($"{root} isn't there; is its disk connected?");
         var source = _state.GetFolderSource(root);
@@ -43,7 +43,7 @@ public sealed partial class FolderBackupEngine
             seen.Add(rel);
             bytes += info.Length;
             var stale = known.GetValueOrDefault(rel) is not { } k || k.Size != info.Length || k.MTime != info.LastWriteTimeUtc.Ticks
-                || (ignoreChangeMonitor && now - info.LastWriteTimeUtc < WriteTimeResolution);
+                || (recentlyChanged && now - info.LastWriteTimeUtc < WriteTimeResolution);
             // a file the service doesn't have yet is reported again; its hash is kept until the file changes
             if (stale || !known[rel].Done) changed.Add((rel, stale ? info : null));
         }
