@@ -5,7 +5,7 @@ namespace com.dalderix.Agent.Core;
 
 /// <summary>
 /// Writes <c>gallery-picks.jsonl</c> next to the renditions — the UUIDs the client
-/// selected while working through a gallery, with any pick / comment attached. NV2 polls
+/// selected while working through a gallery, with any pick / comment attached. The plug-in polls
 /// the file (a hand-off over the shared folder, exactly like renditions) and promotes
 /// anything it doesn't already know about to real catalog picks.
 ///
