@@ -100,8 +100,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                         w.ManifestStatus == "Upload");
                     if (wantOriginal)
                     {
-                        var before = bytesUploaded;
-                        bytesUploaded = before + await UploadOriginalAsync(catalogPath, catalogId, w, ct);
+                        bytesUploaded += await UploadOriginalAsync(catalogPath, catalogId, w, ct);
                         uploaded++;
                     }
                 }
@@ -112,8 +111,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                 if (renditions && w.NeedsRendition)
                 {
                     // Decode/encode off the calling thread.
-                    var best = await Task.Run(() => BestLocalRendition(w, previews), ct);
-                    var (jpeg, source, touch) = best;
+                    var (jpeg, source, touch) = await Task.Run(() => BestLocalRendition(w, previews), ct);
                     if (jpeg == null)
                     {
                         // Genuinely ungeneratable (undecodable, or the original is gone): park it.
@@ -130,7 +128,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
                         continue;
                     }
                     var accepted = await api.PutRenditionAsync(catalogId, w.Uuid, jpeg, source, touch,
-                        2048.ToString(), ct);
+                        RenditionMaker.LongEdge.ToString(), ct);
                     Quota?.Accepted();
                     state.RecordRendition(catalogPath, w.Uuid, accepted ? source : null, accepted ? touch : null, w.TouchTime);
                     if (accepted) { bytesCached += jpeg.Length; cached++; }
@@ -180,7 +178,7 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
         double editTime, byte[] jpeg, CancellationToken ct)
     {
         var accepted = await api.PutRenditionAsync(catalogId, uuid, jpeg,
-            RenditionSource.PluginExport, editTime, 2048.ToString(), ct);
+            RenditionSource.PluginExport, editTime, RenditionMaker.LongEdge.ToString(), ct);
         Quota?.Accepted();
         state.RecordRendition(catalogPath, uuid, accepted ? RenditionSource.PluginExport : null, accepted ? editTime : null, editTime);
         return accepted;

@@ -13,16 +13,15 @@ public sealed partial class FolderBackupEngine
     /// bytes the service lacks are sent), files gone are reported deleted; an excluded file is skipped, not gone.
     /// A paused folder waits for the person's confirmation, full scan or not. A scan that would delete a large
     /// share of the folder pauses it instead, unless confirmed. A folder that is not there is an error, never deletions.
-    /// With <paramref name="ignoreChangeMonitor"/> (changes seen just now), files written within the time
+    /// With <paramref name="recentlyChanged"/> (changes seen just now), files written within the time
     /// stamps' resolution are hashed even when their size and write time look the same.
     /// </summary>
     private async Task<FolderScanReport> ScanCoreAsync(string root, string? label, bool confirmMassChange, bool forceFull,
-        bool ignoreChangeMonitor, CancellationToken ct)
+        bool recentlyChanged, CancellationToken ct)
     {
         if (!Directory.Exists(root)) throw new IOException($"{root} isn't there; is its disk connected?");
-        var confirmed = confirmMassChange;
         var source = _state.GetFolderSource(root);
-        if (source.PausedReason is not null && !confirmed) return new FolderScanReport(root, 0, 0, 0, 0, 0, 0, 0, 0, true, null);
+        if (source.PausedReason is not null && !confirmMassChange) return new FolderScanReport(root, 0, 0, 0, 0, 0, 0, 0, 0, true, null);
 
         var sourceId = source.SourceId ?? (await _api.RegisterSourceAsync(
             new RegisterSourceRequest(root, label ?? Path.GetFileName(root)), ct)).Id;
@@ -44,7 +43,7 @@ public sealed partial class FolderBackupEngine
             seen.Add(rel);
             bytes += info.Length;
             var stale = known.GetValueOrDefault(rel) is not { } k || k.Size != info.Length || k.MTime != info.LastWriteTimeUtc.Ticks
-                || (ignoreChangeMonitor && now - info.LastWriteTimeUtc < WriteTimeResolution);
+                || (recentlyChanged && now - info.LastWriteTimeUtc < WriteTimeResolution);
             // a file the service doesn't have yet is reported again; its hash is kept until the file changes
             if (stale || !known[rel].Done) changed.Add((rel, stale ? info : null));
         }
@@ -104,7 +103,7 @@ public sealed partial class FolderBackupEngine
         }
 
         // Many files gone at once is more often a disk, a sync tool or a mistake than a decision: it waits for the person.
-        var paused = gone.Count > 0 && !confirmed && gone.Count >= _opt.MassChangeMinFiles
+        var paused = gone.Count > 0 && !confirmMassChange && gone.Count >= _opt.MassChangeMinFiles
             && gone.Count >= _opt.MassChangeFraction * known.Count;
         if (paused)
         {
@@ -115,7 +114,7 @@ public sealed partial class FolderBackupEngine
         }
         if (gone.Count > 0)
         {
-            var result = await _api.ReportDeletionsAsync(sourceId, new DeletionsRequest(gone, confirmed), ct);
+            var result = await _api.ReportDeletionsAsync(sourceId, new DeletionsRequest(gone, confirmMassChange), ct);
             if (result.Paused)
             {
                 _state.SaveFolderSource(root, sourceId, paused: true, result.Reason);
