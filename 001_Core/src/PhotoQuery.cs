@@ -19,7 +19,7 @@ public sealed record PhotoQuery
     public bool HideRejected { get; init; }          // equivalent to "not rejected"
     public IReadOnlyList<ColorLabel>? Labels { get; init; }
     public IReadOnlyList<PhotoKind>? Kinds { get; init; }   // empty/null = any
-    // v1.4 metadata filters: AND across categories, OR within each value list.
+    // Metadata filters: AND across categories, OR within each value list.
     public IReadOnlyList<string>? Keywords { get; init; }       // ALL listed tags (exact, case-insensitive)
     public IReadOnlyList<string>? PeopleAny { get; init; }      // ANY listed person
     public IReadOnlyList<string>? Collections { get; init; }

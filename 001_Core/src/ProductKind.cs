@@ -2,7 +2,7 @@ namespace com.dalderix.Core;
 
 /// What a one-time delivery product delivers.
 ///
-/// Separate from <see cref="Plan"/> on purpose — see
+/// Separate from <see cref="Plans"/> on purpose — see
 /// <c>docs/dalderix/PRODUCTS.md</c>. A plan is a subscription to
 /// something ongoing; a product is someone's money in exchange for one
 /// thing, once, and it being paid is what grants it.
