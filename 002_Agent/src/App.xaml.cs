@@ -150,7 +150,7 @@ public partial class App : Application
             {
                 var note = await page.DisplayPromptAsync("Send diagnostics?",
                     "This sends the last 7 days of DaldeRix's logs to DaldeRix support, to look into a problem. The logs list file names, folders and what was backed up when. No photos or previews are sent.\n\nWhat went wrong? (optional)",
-                    "Send", "Cancel", "e.g. photos from last week aren't showing", 1000, null, "");
+                    "Send", "Cancel", "e.g. photos from last week aren't showing", DiagnosticsReceipt.MaxNoteLength, null, "");
                 if (note is null) return;
 
                 var info = new Dictionary<string, string>
