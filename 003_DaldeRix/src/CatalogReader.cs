@@ -389,7 +389,7 @@ WHERE ($since IS NULL OR i.touchTime > $since OR i.id_global IN (SELECT value FR
     {
         var c = _conn.CreateCommand();
         c.CommandText = sql;
-        if (sql.Contains("$since")) c.Parameters.AddWithValue("$since", since is { } v ? (object)v : DBNull.Value);
+        if (sql.Contains("$since")) c.Parameters.AddWithValue("$since", since is { } v ? v : DBNull.Value);
         if (sql.Contains("$include")) c.Parameters.AddWithValue("$include", _include);
         return c;
     }
