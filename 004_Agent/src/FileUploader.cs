@@ -161,11 +161,11 @@ public sealed class FileUploader(AgentStateStore state, DaldeRixApiClient api, I
     {
         // Lightroom's own cache first: a preview at or above the tile size is plain resizing of
         // data LR already decoded; smaller ones fall through to the local decode.
-        if (previews?.BestPreview(w.ImageId) is { } hit && (hit.Item2 == 0 || hit.Item2 >= MinCacheEdge))
+        if (previews?.BestPreview(w.ImageId) is { } hit && (hit.LongEdge == 0 || hit.LongEdge >= MinCacheEdge))
         {
             try
             {
-                var jpeg = RenditionMaker.FromLrPreview(hit.Item1, w.Orientation);
+                var jpeg = RenditionMaker.FromLrPreview(hit.File, w.Orientation);
                 if (jpeg != null) return (jpeg, RenditionSource.PreviewCache, w.TouchTime);
             }
             catch (IOException) { } // evicted between lookup and read: decode locally
