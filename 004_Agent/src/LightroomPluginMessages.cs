@@ -45,7 +45,7 @@ public sealed record PluginPhoto(
 
         // A missing rating is reported as 0 — except when the entry carries collections but
         // no keywords: then the rating is left unchanged.
-        Rating = Rating ?? (Collections == null || Keywords != null ? (int?)0 : null),
+        Rating = Rating ?? (Collections == null || Keywords != null ? 0 : null),
         Pick = PickStatus,
         ColorLabel = NormalizeColor(ColorLabel),
         Keywords = Keywords,

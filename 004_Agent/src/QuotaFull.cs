@@ -79,11 +79,9 @@ public sealed class UploadQuota
     /// </summary>
     public void Accepted()
     {
-        QuotaFull? was;
         using (_lock.EnterScope())
         {
-            was = _full;
-            if (was is null) return;
+            if (_full is null) return;
             _full = null;
         }
         Changed?.Invoke(null!);
