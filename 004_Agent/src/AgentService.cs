@@ -460,7 +460,7 @@ public sealed class AgentService : IAsyncDisposable
         _serverCheckedAt = DateTimeOffset.UtcNow;
         BackupStatus? status;
         try { status = await _engine.GetBackupStatusAsync(path, ct); }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException && !ct.IsCancellationRequested)
         {
             _log.LogDebug(ex, "Backup status unavailable");
             return;

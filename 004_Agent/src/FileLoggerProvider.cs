@@ -41,7 +41,11 @@ public sealed class FileLoggerProvider(string path, LogLevel minimumLevel) : ILo
                 _writer!.WriteLine(line);
             }
             // a log that can't be written must not stop the agent
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _writer = null; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                try { _writer?.Dispose(); } catch (IOException) { }   // closes the file even when its last bytes can't go
+                _writer = null;
+            }
         }
     }
 

@@ -44,9 +44,10 @@ public sealed class FolderWatcher : IDisposable
 
         foreach (var root in want.Where(r => !_watchers.ContainsKey(r) && Responds(r) && Directory.Exists(r)))
         {
+            FileSystemWatcher? watcher = null;
             try
             {
-                var watcher = new FileSystemWatcher(root)
+                watcher = new FileSystemWatcher(root)
                 {
                     // Full recursion: a file three levels down changes the folder's state.
                     IncludeSubdirectories = true,
@@ -66,7 +67,7 @@ public sealed class FolderWatcher : IDisposable
             }
             // Some roots can't be watched (network share without change notifications,
             // too-many-handles, bad drive) — the tick fallback covers them.
-            catch (Exception ex) when (ex is IOException or ArgumentException or PlatformNotSupportedException) { }
+            catch (Exception ex) when (ex is IOException or ArgumentException or PlatformNotSupportedException) { watcher?.Dispose(); }
         }
     }
 

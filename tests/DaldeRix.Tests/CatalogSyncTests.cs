@@ -27,8 +27,12 @@ public class CatalogSyncTests
         using var dir = new TempDir();
         var (cat, a, b) = Catalog(dir);
         await using var agent = await TestAgent.PairedAsync(service, dir["data"], cat.Path);
+        // the service's backup status timing out after the sync doesn't make the sync a failure
+        service.Fail = r => r.RequestUri!.AbsolutePath.EndsWith("/backup-status")
+            ? throw new TaskCanceledException("timed out", new TimeoutException()) : false;
 
         var first = await agent.Agent.SyncNowAsync();
+        service.Fail = null;
 
         Assert.Equal((2, 0, true), (first.Upserts, first.Deletes, first.FullScan));
         var held = Held(service);
