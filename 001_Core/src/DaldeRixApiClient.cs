@@ -325,7 +325,11 @@ public sealed class DaldeRixApiClient
         HttpResponseMessage resp = await _http.GetAsync(
             $"api/catalogs/{catalogId}/backups/{backupId}/download",
             HttpCompletionOption.ResponseHeadersRead, ct);
-        await EnsureOk(resp, "GET backup", ct);
+        if (!resp.IsSuccessStatusCode) {
+            using (resp) {
+                await EnsureOk(resp, "GET backup", ct);
+            }
+        }
         return await resp.Content.ReadAsStreamAsync(ct);
     }
 
@@ -532,7 +536,11 @@ public sealed class DaldeRixApiClient
                      (at is { } t ? "&at=" + Uri.EscapeDataString(t.ToString("O")) : "");
         HttpResponseMessage resp = await _http.GetAsync(
             url, HttpCompletionOption.ResponseHeadersRead, ct);
-        await EnsureOk(resp, "GET content", ct);
+        if (!resp.IsSuccessStatusCode) {
+            using (resp) {
+                await EnsureOk(resp, "GET content", ct);
+            }
+        }
         return await resp.Content.ReadAsStreamAsync(ct);
     }
 
