@@ -43,6 +43,7 @@ public sealed class CatalogSnapshot : IDisposable {
     Directory.CreateDirectory(dir);
     var snapshot = Path.Combine(dir, "snapshot.lrcat");
 
+    SqliteConnection? conn = null;
     try {
       CopyConsistently(catalogPath, snapshot);
 
@@ -55,7 +56,7 @@ public sealed class CatalogSnapshot : IDisposable {
       }
       if (File.Exists(snapshot + "-wal")) File.Delete(snapshot + "-wal");
 
-      var conn = new SqliteConnection(ConnString(snapshot, SqliteOpenMode.ReadOnly));
+      conn = new SqliteConnection(ConnString(snapshot, SqliteOpenMode.ReadOnly));
       conn.Open();
       using (var cmd = conn.CreateCommand()) {
         cmd.CommandText = "PRAGMA query_only=ON;";
@@ -70,6 +71,7 @@ public sealed class CatalogSnapshot : IDisposable {
 
       return new CatalogSnapshot(catalogPath, dir, snapshot, conn, schema);
     } catch {
+      conn?.Dispose();
       TryDelete(dir);
       throw;
     }
