@@ -53,7 +53,12 @@ public sealed class UpdateService(Core.AgentService agent, ILogger<UpdateService
     public async Task<string> CheckNowAsync()
     {
         if (IsDevelopmentBuild) return Describe();
-        try { _note = await CheckAndInstallAsync(automatic: false); }
+        try
+        {
+            // while another check runs, say so without keeping it: that check ends by itself
+            if (await CheckAndInstallAsync(automatic: false) is not { } said) return $"Version {Version}. Checking…";
+            _note = said;
+        }
         catch (Exception ex)
         {
             log?.LogWarning(ex, "Update check failed");
@@ -62,12 +67,12 @@ public sealed class UpdateService(Core.AgentService agent, ILogger<UpdateService
         return _note;
     }
 
-    /// <returns>A sentence for the window.</returns>
-    async Task<string> CheckAndInstallAsync(bool automatic)
+    /// <returns>A sentence for the window; null while another check is running.</returns>
+    async Task<string?> CheckAndInstallAsync(bool automatic)
     {
         // Two timers and a button can ask at once, and two downloads over one sync folder are not worth
         // the tangle they would cause.
-        if (Interlocked.Exchange(ref _busy, 1) == 1) return $"Version {Version}. Checking…";
+        if (Interlocked.Exchange(ref _busy, 1) == 1) return null;
 
         try
         {
