@@ -325,11 +325,7 @@ public sealed class DaldeRixApiClient
         HttpResponseMessage resp = await _http.GetAsync(
             $"api/catalogs/{catalogId}/backups/{backupId}/download",
             HttpCompletionOption.ResponseHeadersRead, ct);
-        if (!resp.IsSuccessStatusCode) {
-            using (resp) {
-                await EnsureOk(resp, "GET backup", ct);
-            }
-        }
+        await EnsureOk(resp, "GET backup", ct);
         return await resp.Content.ReadAsStreamAsync(ct);
     }
 
@@ -536,11 +532,7 @@ public sealed class DaldeRixApiClient
                      (at is { } t ? "&at=" + Uri.EscapeDataString(t.ToString("O")) : "");
         HttpResponseMessage resp = await _http.GetAsync(
             url, HttpCompletionOption.ResponseHeadersRead, ct);
-        if (!resp.IsSuccessStatusCode) {
-            using (resp) {
-                await EnsureOk(resp, "GET content", ct);
-            }
-        }
+        await EnsureOk(resp, "GET content", ct);
         return await resp.Content.ReadAsStreamAsync(ct);
     }
 
@@ -560,6 +552,7 @@ public sealed class DaldeRixApiClient
         if (resp.IsSuccessStatusCode) {
             return;
         }
+        using var _ = resp;   // released here: the downloads keep a good response open and never dispose a failed one
         string body = await resp.Content.ReadAsStringAsync(ct);
         if (resp.StatusCode == System.Net.HttpStatusCode.InsufficientStorage) {
             throw QuotaExceededException.FromBody(what, body);
