@@ -65,7 +65,6 @@ public sealed class CatalogSnapshot : IDisposable {
 
       var schema = LrSchema.Check(conn);
       if (!schema.IsCompatible) {
-        conn.Dispose();
         throw new IncompatibleCatalogException(schema);
       }
 
